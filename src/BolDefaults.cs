@@ -25,6 +25,11 @@ public class BolDefaults
     /// </summary>
     public static string ConfigurationRouteName => "MelveVo.Bol.Configure";
 
+    /// <summary>
+    /// Path of the plugin's views and other resources
+    /// </summary>
+    public static string PluginResourcesPath => "~/Plugins/MelveVo.Bol/";
+
     #endregion
 
     #region Schedule tasks

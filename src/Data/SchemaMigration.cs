@@ -66,15 +66,15 @@ public class SchemaMigration : Migration
         if (!Schema.Table(LogTableName).Column(nameof(BolLog.Id)).Exists())
             Create.TableFor<BolLog>(); //Data domain objects will automatically be created in the db
 
-		EnsureIndex(OfferTableName, IX_Offer_AccountId_Ean, true, nameof(BolOffer.BolAccountId), nameof(BolOffer.Ean));
-		EnsureIndex(OfferTableName, IX_Offer_AccountId_Reference, true, nameof(BolOffer.BolAccountId), nameof(BolOffer.Reference));
-		EnsureIndex(OfferTableName, IX_Offer_AccountId_StatusId, false, nameof(BolOffer.BolAccountId), nameof(BolOffer.StatusId));
+		EnsureIndex(OfferTableName, IX_Offer_AccountId_Ean, true, nameof(BolOffer.AccountId), nameof(BolOffer.Ean));
+		EnsureIndex(OfferTableName, IX_Offer_AccountId_Reference, true, nameof(BolOffer.AccountId), nameof(BolOffer.Reference));
+		EnsureIndex(OfferTableName, IX_Offer_AccountId_StatusId, false, nameof(BolOffer.AccountId), nameof(BolOffer.StatusId));
 		EnsureIndex(OfferTableName, IX_Offer_ProductId, false, nameof(BolOffer.ProductId));
 		EnsureIndex(OfferTableName, IX_Offer_OfferId, false, nameof(BolOffer.OfferId));
 
 		EnsureIndex(OrderTableName, IX_Order_BolOrderId, true, nameof(BolOrder.BolOrderId));
 		EnsureIndex(OrderTableName, IX_Order_OrderId, false, nameof(BolOrder.OrderId));
-		EnsureIndex(OrderTableName, IX_Order_AccountId_ShipmentStatusId, false, nameof(BolOrder.BolAccountId), nameof(BolOrder.ShipmentStatusId));
+		EnsureIndex(OrderTableName, IX_Order_AccountId_ShipmentStatusId, false, nameof(BolOrder.AccountId), nameof(BolOrder.ShipmentStatusId));
 
 		EnsureIndex(OrderItemTableName, IX_OrderItem_BolOrderId, false, nameof(BolOrderItem.BolOrderId));
 		EnsureIndex(OrderItemTableName, IX_OrderItem_OrderItemId, false, nameof(BolOrderItem.OrderItemId));

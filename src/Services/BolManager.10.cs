@@ -10,9 +10,9 @@ using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Localization;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Shipping;
+using Order = Nop.Core.Domain.Orders.Order;
 
 namespace MelveVo.Plugin.Marketplace.Bol.Services;
 

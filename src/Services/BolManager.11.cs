@@ -94,7 +94,7 @@ public partial class BolManager
                         Exception pollException = null;
                         try
                         {
-                            var (updated, error) = await PollOrderShipmentsAsync(account, record);
+                            var (updated, error) = await CreateShipmentsAsync(record, account);
                             if (!string.IsNullOrEmpty(error))
                                 result.Failed++;
                             else if (updated > 0)
@@ -170,7 +170,7 @@ public partial class BolManager
                 try
                 {
                     var (shipmentCount, shipmentError) = record.ShipmentStatus == BolShipmentStatus.Processing
-                        ? await PollOrderShipmentsAsync(account, record)
+                        ? await CreateShipmentsAsync(record, account)
                         : await SendOrderShipmentsAsync(account, record);
                     if (!string.IsNullOrEmpty(shipmentError))
                     {

@@ -23,7 +23,7 @@ public partial class BolManager
         if (!string.IsNullOrEmpty(licenseError))
             return (0, 0, 0, licenseError);
 
-        if (!await SyncLock.WaitAsync(BolDefaults.ManualRunWait))
+        if (!await _productOfferLock.WaitAsync(BolDefaults.ManualRunWait))
             return (0, 0, 0, "A BOL.com operation for this account is already running.");
 
         var createdCount = 0;
@@ -240,7 +240,7 @@ public partial class BolManager
         }
         finally
         {
-            SyncLock.Release();
+            _productOfferLock.Release();
         }
 
         await _logService.LogAsync(

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Marketplace.Bol.Api;
 using MelveVo.Plugin.Marketplace.Bol.Domain;
-using Nop.Core.Caching;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Services.Catalog;
@@ -82,7 +81,7 @@ public partial class BolManager
                     var reference = GetShipmentReference(order, shipment);
 
                     //check the shipment was created from BOL.com's point of view
-                    var found = shipmentsResponse.Data?.Shipments?.Any(reducedShipment => reducedShipment.Id == reference) ?? false;
+                    var found = shipmentsResponse.Data?.Shipments?.Any(reducedShipment => reducedShipment.ShipmentReference == reference) ?? false;
 
                     //set the process status
                     processStatusId = found ? BolDefaults.ProcessStatusSuccess : BolDefaults.ProcessStatusFailure;
@@ -133,7 +132,7 @@ public partial class BolManager
 
                     //use the shipment process status attribute
                     if (shipmentId != null)
-                        updates.AddRange(shipmentId.Select(pair => (Item: items.FirstOrDefault(item => item.OrderItemId == pair.Key), Quantity: pair.Value)).Where(pair => pair.Item != null));
+                        updates.AddRange(shipmentId.Select(pair => (Item: items.FirstOrDefault(item => item.Id == pair.Key), Quantity: pair.Value)).Where(pair => pair.Item != null));
                     else
                     {
                         //get the shipment items

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using MelveVo.Plugin.Marketplace.Bol.Api;
 using MelveVo.Plugin.Marketplace.Bol.Domain;
-using MelveVo.Plugin.Marketplace.Bol.Helpers;
 using Nop.Core;
 using Nop.Services.Catalog;
 
@@ -55,7 +54,7 @@ public partial class BolManager
                     try
                     {
                         if (offersByOfferId.TryGetValue(offer.OfferId.Trim(), out var bolOffer))
-                            await ApplyOfferStatusAsync(account, offer, bolOffer, response.FormatDetails());
+                            await UpdateOfferStatusAsync(account, offer, bolOffer, response.FormatDetails());
                         else
                             await MarkOfferNotFoundAsync(account, offer, response.FormatDetails());
                         result.Succeeded++;

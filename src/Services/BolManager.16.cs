@@ -5,7 +5,6 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Data;
 using Nop.Services.Catalog;
-using Nop.Services.Messages;
 using MelveVo.Plugin.Marketplace.Bol.Api;
 using MelveVo.Plugin.Marketplace.Bol.Domain;
 
@@ -27,7 +26,7 @@ public partial class BolManager
         var currencyMessage = account.UploadPrices && eur is null
             ? "EUR currency is not available for Bol.com EUR prices."
             : null;
-        var skip = offers is null ? _nextOfferIdByAccount.GetValueOrDefault(account.Id) : 0;
+        var skip = offers is null ? _offerRoundRobin.GetValueOrDefault(account.Id) : 0;
         var requestedLastProcessedOfferId = skip;
 
         while (processed < maxUpdates)
@@ -153,19 +152,19 @@ public partial class BolManager
         }
 
         if (offers is null)
-            _nextOfferIdByAccount[account.Id] = processed >= maxUpdates ? requestedLastProcessedOfferId : 0;
+            _offerRoundRobin[account.Id] = processed >= maxUpdates ? requestedLastProcessedOfferId : 0;
 
         if (!string.IsNullOrEmpty(currencyMessage) &&
-            (!currencyMessagesSent.TryGetValue(account.Id, out var sentAt) || sentAt < DateTime.UtcNow.AddDays(-1)))
+            (!_nextOfferRunUtc.TryGetValue(account.Id, out var sentAt) || sentAt < DateTime.UtcNow.AddDays(-1)))
         {
-            currencyMessagesSent[account.Id] = DateTime.UtcNow;
+            _nextOfferRunUtc[account.Id] = DateTime.UtcNow;
 
             await _logService.LogAsync(account, BolLogType.PriceStock, BolLogLevel.Warning, currencyMessage);
         }
 
         if (messages.Any())
         {
-            await _logService.LogAsync(account, BolLogType.PriceStock, BolLogLevel.Info,
+            await _logService.LogAsync(account, BolLogType.PriceStock, BolLogLevel.Information,
                 $"{messages.Count} items.", string.Join(Environment.NewLine, messages.Take(500)));
         }
 

@@ -28,7 +28,7 @@ public class BolRunResult
 
 public partial class BolManager
 {
-    private async Task HandleOffersAsync(IList<BolOffer> offers, BolAccount account, bool force, BolRunResult result)
+    private async Task HandleOffersAsync(IList<BolOffer> offers, BolAccount account, bool force, BolRunResult result, bool allowCreate = true)
     {
         if (!offers.Any())
             return;
@@ -54,7 +54,7 @@ public partial class BolManager
             {
                 var product = products.GetValueOrDefault(offer.ProductId);
                 var combination = combinations.GetValueOrDefault(offer.CombinationId);
-                var uploaded = await UploadOfferAsync(account, offer, product, combination, currency, force, true);
+                var uploaded = await UploadOfferAsync(account, offer, product, combination, currency, force, allowCreate);
                 if (!uploaded.HasValue)
                     result.Skipped++;
                 else if (uploaded.Value)

@@ -128,7 +128,7 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
                 errors.Any() ? string.Join(System.Environment.NewLine, errors) : null);
         }
 
-        protected virtual async Task FailOfferAsync(BolAccount account, BolOffer offer, string error, string details, bool countAttempt = true)
+        protected virtual async Task FailOfferAsync(BolAccount account, BolOffer offer, string error, string details = null, bool countAttempt = true)
         {
             var settings = await LoadSettingsAsync();
             var maxAttempts = System.Math.Max(1, settings.MaxAttempts);

@@ -43,7 +43,7 @@ public partial class BolManager
                 await _offerService.UpdateOfferAsync(offer);
 
                 if (force)
-                    await _logService.LogAsync(account, BolLogType.Offer, BolLogLevel.Info,
+                    await _logService.LogAsync(account, BolLogType.Offer, BolLogLevel.Information,
                         $"{BolResources.Item_35b4}{GetOfferText(offer)}{BolResources.Item_b03d}{reason}{BolResources.Item_c071}",
                         null, 0, offer.ProductId, offer.Ean);
 
@@ -106,7 +106,7 @@ public partial class BolManager
             }
 
             //HTTP 409: the offer already exists at Bol.com, try to attach it by its EAN
-            var (existing, findResponse) = await FindOfferByEanAsync(account, offer.Ean);
+            var (existing, findResponse) = await GetOfferByEanAsync(account, offer.Ean);
             if (existing is null)
             {
                 await FailOfferAsync(account, offer,
@@ -131,7 +131,7 @@ public partial class BolManager
 
             await _offerService.UpdateOfferAsync(offer);
 
-            await _logService.LogAsync(account, BolLogType.Offer, BolLogLevel.Info,
+            await _logService.LogAsync(account, BolLogType.Offer, BolLogLevel.Information,
                 $"{BolResources.Item_67d0}{GetOfferText(offer)}{BolResources.Item_28ad}{offer.OfferId}{BolResources.Item_057e}",
                 findResponse.FormatDetails(), 0, offer.ProductId, offer.Ean);
 
@@ -184,7 +184,7 @@ public partial class BolManager
         if (patchResponse.StatusCode == 404)
         {
             //deleted at Bol.com: create it again (once)
-            await _logService.LogAsync(account, BolLogType.Offer, BolLogLevel.Info,
+            await _logService.LogAsync(account, BolLogType.Offer, BolLogLevel.Information,
                 $"{BolResources.Item_0794}{offer.OfferId}{BolResources.Item_17e3}{GetOfferText(offer)}{BolResources.Item_4161}" +
                 (allowCreateAgain ? BolResources.Item_3925 : string.Empty), patchResponse.FormatDetails(),
                 0, offer.ProductId, offer.Ean);
@@ -208,7 +208,7 @@ public partial class BolManager
         if (patchResponse.StatusCode == 409)
         {
             await FailOfferAsync(account, offer, BolResources.Item_f0fb + patchResponse.Error, patchResponse.FormatDetails(),
-                tryAgain: false);
+                countAttempt: false);
             return false;
         }
 
@@ -234,7 +234,7 @@ public partial class BolManager
 
         await _offerService.UpdateOfferAsync(offer);
 
-        await _logService.LogAsync(account, BolLogType.Offer, BolLogLevel.Info,
+        await _logService.LogAsync(account, BolLogType.Offer, BolLogLevel.Information,
             $"{BolResources.Item_7a2f}{offer.OfferId}{BolResources.Item_dd11}{GetOfferText(offer)}{BolResources.Item_b408}", details,
             0, offer.ProductId, offer.Ean);
     }
@@ -263,7 +263,7 @@ public partial class BolManager
             return response.Error ?? BolResources.Item_5c9a;
         }
 
-        await ApplyOfferStatusAsync(account, offer, response.Data, response.FormatDetails());
+        await UpdateOfferStatusAsync(account, offer, response.Data, response.FormatDetails());
 
         return null;
     }

@@ -108,7 +108,7 @@ public partial class BolManager
     public virtual async Task<BolRunResult> UploadOffersAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new BolRunResult();
-        if (!await a.WaitAsync(waitForRun ? BolDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _productOfferLock.WaitAsync(waitForRun ? BolDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -137,17 +137,17 @@ public partial class BolManager
                     // 1) pending and changed offers first
                     var limit = Math.Max(1, settings.OffersPerRun);
                     var offers = await _offerService.GetOffersToUploadAsync(account.Id, DateTime.UtcNow, limit);
-                    await UploadOfferRowsAsync(account, offers, result: result);
+                    await HandleOffersAsync(offers, account, false, result);
                     if (offers.Count < limit)
                     {
                         var changedOffers = await _offerService.GetChangedOffersAsync(account.Id, limit - offers.Count);
-                        await UploadOfferRowsAsync(account, changedOffers, allowCreate: false, result: result);
+                        await HandleOffersAsync(changedOffers, account, false, result, allowCreate: false);
                     }
 
                     // 2) refresh the status of submitted and for sale offers; errors are already logged per row
                     var refreshOffers = await _offerService.GetOffersToRefreshAsync(account.Id,
                         DateTime.UtcNow.Add(-BolDefaults.StatusRefreshInterval), runStartUtc, BolDefaults.StatusRefreshPerRun);
-                    await RefreshOfferRowsAsync(account, refreshOffers, new BolRunResult());
+                    await RefreshOfferStatusesAsync(refreshOffers, account, new BolRunResult());
                 }
                 catch (Exception exception)
                 {
@@ -158,7 +158,7 @@ public partial class BolManager
         }
         finally
         {
-            a.Release();
+            _productOfferLock.Release();
         }
 
         return result;
@@ -227,7 +227,7 @@ public partial class BolManager
         }
 
         // manual runs skip while a scheduled run is in progress
-        if (!await a.WaitAsync(BolDefaults.ManualRunWait))
+        if (!await _productOfferLock.WaitAsync(BolDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -237,12 +237,12 @@ public partial class BolManager
         {
             foreach (var (account, offers) in await GroupByAccountAsync(offersById))
             {
-                await UploadOfferRowsAsync(account, offers, result: result);
+                await HandleOffersAsync(offers, account, false, result);
             }
         }
         finally
         {
-            a.Release();
+            _productOfferLock.Release();
         }
 
         return result;
@@ -296,7 +296,7 @@ public partial class BolManager
         result.Skipped = offerIds.Count - offers.Count;
         foreach (var (account, accountOffers) in await GroupByAccountAsync(offers))
         {
-            await RefreshOfferRowsAsync(account, accountOffers, result);
+            await RefreshOfferStatusesAsync(accountOffers, account, result);
         }
 
         return result;

@@ -16,7 +16,6 @@ using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.ScheduleTasks;
 using Nop.Services.Security;
@@ -234,7 +233,9 @@ public partial class BolManager
             return (amountInclTax, decimal.Zero);
         }
     }
-    protected virtual async Task<BolOrder> SaveOrderRecordAsync(BolAccount account, BolOrder record, string bolOrderId, string orderPlacedDateTime, string fulfilmentMethod, BolOrderImportStatus importStatus, int orderId, BolShipmentStatus shipmentStatus, string error)
+    protected static decimal ConvertToOrderCurrency(decimal amount, decimal currencyRate) => amount / currencyRate;
+
+    protected virtual async Task<BolOrder> SaveOrderRecordAsync(BolAccount account, BolOrder record, string bolOrderId, string orderPlacedDateTime, string fulfilmentMethod, BolOrderImportStatus importStatus, int orderId, BolShipmentStatus shipmentStatus, string error = null)
     {
         var utcNow = DateTime.UtcNow;
         var created = record == null;

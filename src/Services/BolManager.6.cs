@@ -34,7 +34,7 @@ public partial class BolManager
         var products = new List<(OrderOrderItem BolItem, Product Product, ProductAttributeCombination? Combination)>();
         foreach (var bolItem in bolItems)
         {
-            var (product, combination) = await FindOrderItemProductAsync(account, bolItem);
+            var (product, combination) = await FindOrderProductAsync(bolItem, account);
             if (product is null)
             {
                 return await SaveOrderRecordAsync(account, record, bolOrderId, bolOrder.OrderPlacedDateTime, fulfilmentMethod, BolOrderImportStatus.Failed, 0,

@@ -3,9 +3,7 @@ using MelveVo.Plugin.Marketplace.Bol.Domain;
 using Nop.Core;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
-using Nop.Services.Installation;
 using Nop.Services.Logging;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Stores;
 

@@ -13,9 +13,7 @@ using Nop.Services.Catalog;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Media;
 using Nop.Services.Orders;
-using Nop.Services.Payments;
 using Nop.Services.Shipping;
 
 namespace MelveVo.Plugin.Marketplace.Bol.Services;
@@ -206,14 +204,18 @@ public partial class BolManager
 
             var order = await CreateOrderAsync(account, fetched.Data, record);
 
-            if (order.ImportStatus == BolOrderImportStatus.Skipped)
+            if (order.ImportStatus is BolOrderImportStatus.Skipped or BolOrderImportStatus.Failed)
             {
-                await _logService.LogAsync(account, BolLogType.OrderImport, BolLogLevel.Warning,
+                var failed = order.ImportStatus == BolOrderImportStatus.Failed;
+                await _logService.LogAsync(account, BolLogType.OrderImport, failed ? BolLogLevel.Error : BolLogLevel.Warning,
                     $"Order {order.BolOrderId} kon niet worden geïmporteerd: {order.LastError}",
                     null, 0, 0, order.BolOrderId);
 
-                result.Skipped++;
-                return false;
+                if (failed)
+                    result.Failed++;
+                else
+                    result.Skipped++;
+                return failed;
             }
 
             result.Succeeded++;

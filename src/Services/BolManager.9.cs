@@ -5,7 +5,6 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Logging;
-using Nop.Core.Domain.Messages;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
@@ -13,16 +12,13 @@ using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Media;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
-using Nop.Services.Shipping.Tracking;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using Nop.Web.Framework.Menu;
+using Order = Nop.Core.Domain.Orders.Order;
 
 namespace MelveVo.Plugin.Marketplace.Bol.Services;
 
@@ -105,7 +101,7 @@ public partial class BolManager
     public virtual async Task<BolRunResult> ImportOrdersAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new BolRunResult();
-        if (!await b.WaitAsync(waitForRun ? BolDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _batchLock.WaitAsync(waitForRun ? BolDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -137,7 +133,7 @@ public partial class BolManager
         }
         finally
         {
-            b.Release();
+            _batchLock.Release();
         }
 
         return result;
@@ -237,8 +233,8 @@ public partial class BolManager
             var order = await _orderService.GetOrderByIdAsync(record.OrderId);
             if (order is not null)
             {
-                await DeletePiiAddressAsync(order.BillingAddressId);
-                await DeletePiiAddressAsync(order.ShippingAddressId);
+                await AnonymizeAddressAsync(order.BillingAddressId);
+                await AnonymizeAddressAsync(order.ShippingAddressId);
             }
 
             record.PiiDeletedOnUtc = DateTime.UtcNow;
@@ -257,7 +253,7 @@ public partial class BolManager
     public virtual async Task<BolRunResult> SyncPriceStockAsync(int? accountId = null, bool waitForRun = false)
     {
         var result = new BolRunResult();
-        if (!await c.WaitAsync(waitForRun ? BolDefaults.ManualRunWait : TimeSpan.Zero))
+        if (!await _stockLock.WaitAsync(waitForRun ? BolDefaults.ManualRunWait : TimeSpan.Zero))
         {
             result.IsBusy = true;
             return result;
@@ -278,7 +274,7 @@ public partial class BolManager
             {
                 try
                 {
-                    await SyncAccountPriceStockAsync(account, null, Math.Max(1, settings.PriceStockPerRun), force: false, result);
+                    await UploadPriceStockAsync(account, null, Math.Max(1, settings.PriceStockPerRun), force: false, result);
                 }
                 catch (Exception exception)
                 {
@@ -290,7 +286,7 @@ public partial class BolManager
         }
         finally
         {
-            c.Release();
+            _stockLock.Release();
         }
 
         return result;
@@ -317,7 +313,7 @@ public partial class BolManager
 
         result.Skipped = offerIds.Count - targetOffers.Count;
 
-        if (!await c.WaitAsync(BolDefaults.ManualRunWait))
+        if (!await _stockLock.WaitAsync(BolDefaults.ManualRunWait))
         {
             result.IsBusy = true;
             return result;
@@ -334,12 +330,12 @@ public partial class BolManager
                     continue;
                 }
 
-                await SyncAccountPriceStockAsync(account, accountOffers, accountOffers.Count, force: true, result);
+                await UploadPriceStockAsync(account, accountOffers, accountOffers.Count, force: true, result);
             }
         }
         finally
         {
-            c.Release();
+            _stockLock.Release();
         }
 
         return result;

@@ -10,6 +10,11 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
 {
     public partial class BolManager
     {
+        private static bool GetCountryAvailability(OfferResponse data, string countryCode) =>
+            data.CountryAvailabilities?.Any(country =>
+                string.Equals(country.CountryCode, countryCode, StringComparison.InvariantCultureIgnoreCase) &&
+                country.ForSale == true) == true;
+
         private async Task UpdateOfferStatusAsync(BolAccount account, BolOffer offer, OfferResponse data, string details)
         {
             var previousStatus = offer.Status;

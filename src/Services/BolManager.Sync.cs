@@ -71,7 +71,7 @@ public partial class BolManager
                     {
                         await _orderProcessingService.CancelOrderAsync(order, notifyCustomer: true);
                         await AddOrderNoteAsync(order.Id, "Order cancelled by Bol");
-                        await _logService.LogAsync(account, BolLogType.OrderStatus, BolLogLevel.Info,
+                        await _logService.LogAsync(account, BolLogType.OrderStatus, BolLogLevel.Information,
                             $"Order Cancelled: Bol.com Order ID '{record.BolOrderId}', Nop Order Number '{order.CustomOrderNumber}', Order has been cancelled.",
                             bolOrderId: record.BolOrderId, orderId: order.Id);
                     }
@@ -131,7 +131,7 @@ public partial class BolManager
         if (!string.Equals(previousStatus, record.BolStatus, StringComparison.InvariantCultureIgnoreCase))
         {
             await AddOrderNoteAsync(order.Id, $"Bol.com status changed from {previousStatus} to {record.BolStatus}.");
-            await _logService.LogAsync(account, BolLogType.OrderStatus, BolLogLevel.Info,
+            await _logService.LogAsync(account, BolLogType.OrderStatus, BolLogLevel.Information,
                 $"Bol Order Status Updated: Bol.com Order ID '{record.BolOrderId}', status '{record.BolStatus}', Nop Order Number '{order.CustomOrderNumber}', nopCommerce order status is {order.OrderStatus}, nopCommerce payment status is {order.PaymentStatus}, nopCommerce shipping status is {order.ShippingStatus}",
                 bolOrderId: record.BolOrderId, orderId: order.Id);
         }

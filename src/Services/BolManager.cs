@@ -14,7 +14,6 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
-using Nop.Core.Domain.Media;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Tax;
@@ -26,15 +25,11 @@ using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Media;
-using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Security;
 using Nop.Services.Shipping;
 using Nop.Services.Stores;
 using Nop.Services.Tax;
-using Nop.Web.Framework.Extensions;
-using Nop.Web.Framework.Mvc.Routing;
 using OrderNote = Nop.Core.Domain.Orders.OrderNote;
 
 namespace MelveVo.Plugin.Marketplace.Bol.Services
@@ -383,12 +378,12 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
                 var existingOffer = await _offerService.GetOfferByEanAsync(account.Id, ean);
 
                 if (existingOffer is not null)
-                    return (null, $"The EAN is already used by another offer: {ean} → {GetExistingOfferText(existingOffer)}");
+                    return (null, $"The EAN is already used by another offer: {ean} → {OfferKey(existingOffer)}");
 
                 var existingReferenceOffer = await _offerService.GetOfferByReferenceAsync(account.Id, reference);
 
                 if (existingReferenceOffer is not null)
-                    return (null, $"The reference is already used by another offer: {reference} → {GetExistingOfferText(existingReferenceOffer)}");
+                    return (null, $"The reference is already used by another offer: {reference} → {OfferKey(existingReferenceOffer)}");
                 offer = new BolOffer
                 {
                     AccountId = account.Id,
@@ -413,7 +408,7 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
                 var existingOffer = await _offerService.GetOfferByEanAsync(account.Id, ean);
 
                 if (existingOffer is not null && existingOffer.Id != offer.Id)
-                    return (null, $"The EAN is already used by another offer: {ean} → {GetExistingOfferText(existingOffer)}");
+                    return (null, $"The EAN is already used by another offer: {ean} → {OfferKey(existingOffer)}");
 
                 offer.Ean = ean;
                 updated = true;

@@ -175,8 +175,8 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
             return await _bolOrderRepository.Table
                 .Where(o => o.AccountId == accountId
                          && o.OrderId > 0
-                         && (o.ShipmentStatusId == (int)ShipmentStatus.Draft
-                             || (o.ShipmentStatusId == (int)ShipmentStatus.Error
+                         && (o.ShipmentStatusId == (int)BolShipmentStatus.Pending
+                             || (o.ShipmentStatusId == (int)BolShipmentStatus.Failed
                                  && (o.NextShipmentAttemptOnUtc == null || o.NextShipmentAttemptOnUtc <= utcNow))))
                 .OrderBy(o => o.Id)
                 .Take(maxCount)
@@ -191,7 +191,7 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
             return await _bolOrderRepository.Table
                 .Where(o => o.AccountId == accountId
                          && o.OrderId > 0
-                         && o.ShipmentStatusId == (int)ShipmentStatus.Shipped)
+                         && o.ShipmentStatusId == (int)BolShipmentStatus.Processing)
                 .OrderBy(o => o.UpdatedOnUtc)
                 .ThenBy(o => o.Id)
                 .Take(maxCount)
@@ -209,11 +209,11 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
             return await _bolOrderRepository.Table
                 .Where(o => o.AccountId == accountId
                          && o.OrderId > 0
-                         && o.ImportStatusId == (int)ImportStatus.Imported
-                         && (o.ShipmentStatusId == (int)ShipmentStatus.Pending
-                             || o.ShipmentStatusId == (int)ShipmentStatus.Draft
-                             || o.ShipmentStatusId == (int)ShipmentStatus.Shipped
-                             || o.ShipmentStatusId == (int)ShipmentStatus.Error)
+                         && o.ImportStatusId == (int)BolOrderImportStatus.Imported
+                         && (o.ShipmentStatusId == (int)BolShipmentStatus.WaitingForShipment
+                             || o.ShipmentStatusId == (int)BolShipmentStatus.Pending
+                             || o.ShipmentStatusId == (int)BolShipmentStatus.Processing
+                             || o.ShipmentStatusId == (int)BolShipmentStatus.Failed)
                          && (o.LastSeenOnUtc == null || o.LastSeenOnUtc < seenBeforeUtc))
                 .OrderBy(o => o.UpdatedOnUtc)
                 .ThenBy(o => o.Id)
