@@ -94,7 +94,7 @@ public class FoundationTests
         Assert.Equal(13, Names("index").Count(name => name.StartsWith("IX_")));
         InsertOffer(1);
         var refused = Assert.Throws<SqliteException>(() => InsertOffer(2));
-        Assert.Contains("UNIQUE", refused.Message);
+        Assert.Contains($"UNIQUE constraint failed: {SchemaMigration.OfferTableName}.AccountId, {SchemaMigration.OfferTableName}.Ean", refused.Message);
 
         runner.MigrateDown(0);
 

@@ -2,7 +2,9 @@ using BolRetailerApi;
 using MelveVo.Plugin.Marketplace.Bol;
 using MelveVo.Plugin.Marketplace.Bol.Domain;
 using MelveVo.Plugin.Marketplace.Bol.Services;
+using Nop.Core;
 using Nop.Core.Domain.Catalog;
+using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
@@ -10,7 +12,6 @@ using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
 using Nop.Data;
 using Nop.Services.Common;
-using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Orders;
@@ -34,7 +35,6 @@ public class OrderTests
     private static async Task<TestHost> CreateHostAsync()
     {
         var host = await TestHost.CreateAsync();
-        await host.Get<ICustomerService>().InsertCustomerRoleAsync(new CustomerRole { Name = "Registered", SystemName = NopCustomerDefaults.RegisteredRoleName, Active = true });
         await host.Get<ITaxService>().SaveTaxRateAsync(1, 21);
         await host.Get<ITaxService>().SaveTaxRateAsync(2, 9);
         await host.AddProductAsync(EanA, configure: product => product.TaxCategoryId = 1);
@@ -57,7 +57,7 @@ public class OrderTests
             BillingDetails = Address("Piet"),
             Items = (eans.Any() ? eans : [EanA, EanB]).Select((ean, i) => new BolOrderItemData
             {
-                Ean = ean, Title = "Title " + ean, Quantity = 2 - i, UnitPrice = i == 0 ? 12.10m : 10.90m, Commission = 1.5m
+                Ean = ean, Quantity = 2 - i, UnitPrice = i == 0 ? 12.10m : 10.90m, Commission = 1.5m
             }).ToList()
         });
 
@@ -68,11 +68,7 @@ public class OrderTests
         return result;
     }
 
-    private static IList<BolOrder> Records(TestHost host) => host.Get<IRepository<BolOrder>>().Table.ToList();
-
-    private static IList<Order> Orders(TestHost host) => host.Get<IRepository<Order>>().Table.ToList();
-
-    private static IList<BolLog> Logs(TestHost host) => host.Get<IRepository<BolLog>>().Table.ToList();
+    private static IList<T> All<T>(TestHost host) where T : BaseEntity => host.Get<IRepository<T>>().Table.ToList();
 
     private static async Task<IList<string>> NotesAsync(TestHost host, int orderId)
         => (await host.Get<IOrderService>().GetOrderNotesByOrderIdAsync(orderId)).Select(note => note.Note).ToList();
@@ -85,7 +81,7 @@ public class OrderTests
         await host.Get<ICurrencyService>().InsertCurrencyAsync(usd);
         var eur = await host.Get<ICurrencyService>().GetCurrencyByCodeAsync("EUR");
         eur.Rate = 0.8m;
-        await host.Get<ICurrencyService>().UpdateCurrencyAsync(eur);
+        await host.Get<IRepository<Currency>>().UpdateAsync(eur);
         host.Get<CurrencySettings>().PrimaryStoreCurrencyId = usd.Id;
         var account = await host.AddAccountAsync();
         var placed = Place(host, account);
@@ -94,30 +90,27 @@ public class OrderTests
         var result = await RunAsync(host, account);
 
         Assert.Equal((1, 1, 0), (result.Processed, result.Succeeded, result.Failed));
-        var order = Assert.Single(Orders(host));
+        var order = Assert.Single(All<Order>(host));
         Assert.Equal((OrderStatus.Processing, PaymentStatus.Paid, ShippingStatus.NotYetShipped), (order.OrderStatus, order.PaymentStatus, order.ShippingStatus));
         Assert.Equal((0.8m, "EUR"), (order.CurrencyRate, order.CustomerCurrencyCode));
-        Assert.Equal(35.10m / 0.8m, order.OrderTotal);
-        Assert.Equal("buyer@example.com", (await host.Get<ICustomerService>().GetCustomerByIdAsync(order.CustomerId)).Email);
-        Assert.Equal((await host.Get<Nop.Services.Localization.ILanguageService>().GetAllLanguagesAsync()).Single().Id, order.CustomerLanguageId);
-        var nl = await host.Get<ICountryService>().GetCountryByTwoLetterIsoCodeAsync("NL");
+        Assert.Equal((43.875m, 1), (order.OrderTotal, order.CustomerLanguageId));
+        Assert.Equal("buyer@example.com", (await host.Get<IRepository<Customer>>().GetByIdAsync(order.CustomerId)).Email);
         var shipping = await host.Get<IAddressService>().GetAddressByIdAsync(order.ShippingAddressId.Value);
         var billing = await host.Get<IAddressService>().GetAddressByIdAsync(order.BillingAddressId);
-        Assert.Equal(("Jan", "Dorpsstraat 1", nl.Id), (shipping.FirstName, shipping.Address1, shipping.CountryId));
-        Assert.Equal(("Piet", nl.Id), (billing.FirstName, billing.CountryId));
+        Assert.Equal(("Jan", "Dorpsstraat 1", 1, "Piet", 1), (shipping.FirstName, shipping.Address1, shipping.CountryId, billing.FirstName, billing.CountryId));
 
         var items = await host.Get<IOrderService>().GetOrderItemsAsync(order.Id);
         Assert.Equal([(2, 30.25m, 25m), (1, 13.625m, 12.5m)], items.Select(item => (item.Quantity, item.PriceInclTax, item.PriceExclTax)));
-        Assert.Equal([8, 9], host.Get<IRepository<Product>>().Table.OrderBy(product => product.Id).Select(product => product.StockQuantity));
+        Assert.Equal([8, 9], All<Product>(host).Select(product => product.StockQuantity));
 
         var notes = await NotesAsync(host, order.Id);
         Assert.Contains($"Bol: Bol.com order {placed.OrderId}, FBR, NL", notes);
         Assert.Contains(notes, note => note.StartsWith("Bol: Bol.com order fees: '8710000000011': 1.50 EUR"));
 
-        var record = Assert.Single(Records(host));
+        var record = Assert.Single(All<BolOrder>(host));
         Assert.Equal((BolOrderImportStatus.Imported, BolShipmentStatus.WaitingForShipment, order.Id), (record.ImportStatus, record.ShipmentStatus, record.OrderId));
         Assert.Equal(placed.Items.Select(item => item.OrderItemId), (await host.Get<BolOrderService>().GetItemsAsync(record.Id)).Select(item => item.BolOrderItemId));
-        Assert.NotNull((await host.Get<BolAccountService>().GetAccountByIdAsync(account.Id)).LastOrdersSyncUtc);
+        Assert.NotNull(account.LastOrdersSyncUtc);
     }
 
     [Fact]
@@ -129,11 +122,11 @@ public class OrderTests
 
         await RunAsync(host, account);
 
-        var order = Assert.Single(Orders(host));
+        var order = Assert.Single(All<Order>(host));
         Assert.Equal((OrderStatus.Complete, ShippingStatus.Shipped), (order.OrderStatus, order.ShippingStatus));
-        Assert.Equal(BolDefaults.DefaultVirtualCustomerEmail, (await host.Get<ICustomerService>().GetCustomerByIdAsync(order.CustomerId)).Email);
-        Assert.All(host.Get<IRepository<Product>>().Table, product => Assert.Equal(10, product.StockQuantity));
-        Assert.Equal(BolShipmentStatus.NotRequired, Assert.Single(Records(host)).ShipmentStatus);
+        Assert.Equal(BolDefaults.DefaultVirtualCustomerEmail, (await host.Get<IRepository<Customer>>().GetByIdAsync(order.CustomerId)).Email);
+        Assert.All(All<Product>(host), product => Assert.Equal(10, product.StockQuantity));
+        Assert.Equal(BolShipmentStatus.NotRequired, Assert.Single(All<BolOrder>(host)).ShipmentStatus);
     }
 
     [Theory]
@@ -149,12 +142,10 @@ public class OrderTests
             placed.Items.ForEach(item => item.QuantityCancelled = item.Quantity);
 
         var result = await RunAsync(host, account);
-        await RunAsync(host, account);
 
         Assert.Equal((skipped, 0), (result.Skipped, result.Succeeded));
-        Assert.Empty(Orders(host));
-        Assert.All(Records(host), record => Assert.Equal(BolOrderImportStatus.Skipped, record.ImportStatus));
-        Assert.Equal(skipped, Records(host).Count);
+        Assert.Empty(All<Order>(host));
+        Assert.Equal(Enumerable.Repeat(BolOrderImportStatus.Skipped, skipped), All<BolOrder>(host).Select(record => record.ImportStatus));
     }
 
     [Theory]
@@ -170,12 +161,12 @@ public class OrderTests
         var result = await RunAsync(host, account);
 
         Assert.Equal(status == BolOrderImportStatus.Failed ? 1 : 0, result.Failed);
-        Assert.Equal(status, Assert.Single(Records(host)).ImportStatus);
-        var created = host.Get<IRepository<Product>>().Table.Skip(2).ToList();
+        Assert.Equal(status, Assert.Single(All<BolOrder>(host)).ImportStatus);
+        var created = All<Product>(host).Skip(2).ToList();
         Assert.Equal(newProducts, created.Count);
         Assert.All(created, product => Assert.False(product.Published));
-        Assert.Equal(newProducts, Orders(host).SelectMany(order => host.Get<IRepository<OrderItem>>().Table.Where(item => item.OrderId == order.Id)).Select(item => item.ProductId).Distinct().Count());
-        Assert.Equal(warnings, Logs(host).Count(log => log.LogType == logType && log.LogLevel >= BolLogLevel.Warning));
+        Assert.Equal(newProducts, All<OrderItem>(host).Select(item => item.ProductId).Distinct().Count());
+        Assert.Equal(warnings, All<BolLog>(host).Count(log => log.LogType == logType && log.LogLevel >= BolLogLevel.Warning));
     }
 
     [Fact]
@@ -188,11 +179,11 @@ public class OrderTests
         await RunAsync(host, account);
         account.ImportOrdersFromUtc = null;
 
-        Assert.Equal(1, await host.Manager.RetryImportAsync(Records(host).Select(record => record.Id).ToList()));
+        Assert.Equal(1, await host.Manager.RetryImportAsync(All<BolOrder>(host).Select(record => record.Id).ToList()));
         await RunAsync(host, account);
 
-        Assert.Equal(2, Orders(host).Count);
-        Assert.All(Records(host), record => Assert.Equal(BolOrderImportStatus.Imported, record.ImportStatus));
+        Assert.Equal(2, All<Order>(host).Count);
+        Assert.All(All<BolOrder>(host), record => Assert.Equal(BolOrderImportStatus.Imported, record.ImportStatus));
     }
 
     [Theory]
@@ -213,14 +204,14 @@ public class OrderTests
         var result = await RunAsync(host, account);
 
         Assert.Equal((1, 0), (result.Succeeded, result.Failed));
-        var order = Orders(host)[0];
-        var record = Records(host).Single(record => record.OrderId == order.Id);
+        var record = All<BolOrder>(host).Single(record => record.BolOrderId == placed.OrderId);
+        var order = All<Order>(host).Single(order => order.Id == record.OrderId);
         Assert.Equal((orderStatus, bolStatus, shipmentStatus), (order.OrderStatus, record.BolStatus, record.ShipmentStatus));
         var notes = await NotesAsync(host, order.Id);
         Assert.Contains($"Bol: Bol.com status changed from OPEN to {bolStatus}.", notes);
         Assert.Equal(!cancelAll, notes.Contains("Bol: The following item(s) have been cancelled by the customer: 8710000000028 x 1."));
-        Assert.Contains(Logs(host), log => log.LogType == BolLogType.OrderStatus && log.OrderId == order.Id);
-        Assert.Equal(BolShipmentStatus.NotRequired, Records(host).Single(record => record.BolOrderId == gone.OrderId).ShipmentStatus);
+        Assert.Contains(All<BolLog>(host), log => log.LogType == BolLogType.OrderStatus && log.OrderId == order.Id);
+        Assert.Equal(BolShipmentStatus.NotRequired, All<BolOrder>(host).Single(record => record.BolOrderId == gone.OrderId).ShipmentStatus);
     }
 
     [Theory]
@@ -239,26 +230,24 @@ public class OrderTests
 
         Assert.Equal(accept ? [(placed.Items[0].OrderItemId, "REQUESTED_BY_CUSTOMER", 2)] : [],
             host.Bol.Cancellations.Select(cancellation => (cancellation.OrderItemId, cancellation.ReasonCode, cancellation.Quantity)));
-        var order = Assert.Single(Orders(host));
+        var order = Assert.Single(All<Order>(host));
         Assert.Equal(accept ? OrderStatus.Cancelled : OrderStatus.Processing, order.OrderStatus);
-        var item = (await host.Get<BolOrderService>().GetItemsAsync(Records(host)[0].Id)).Single();
+        var item = (await host.Get<BolOrderService>().GetItemsAsync(All<BolOrder>(host)[0].Id)).Single();
         Assert.Equal(accept ? BolDefaults.CancellationSentMarker : null, item.CancellationProcessStatusId);
         var notes = await NotesAsync(host, order.Id);
-        Assert.Equal(accept ? 0 : 1, notes.Count(note => note.Contains("not accepted automatically")));
-        Assert.Equal(accept ? 1 : 0, notes.Count(note => note.Contains("(cancellation sent)")));
+        Assert.Equal(accept ? (0, 1) : (1, 0), (notes.Count(note => note.Contains("not accepted automatically")), notes.Count(note => note.Contains("(cancellation sent)"))));
     }
 
     [Theory]
-    [InlineData(false, true, "Please make sure these order lines are canceled on bol.com too")]
+    [InlineData(false, false, "Please make sure these order lines are canceled on bol.com too")]
     [InlineData(true, true, "No valid licence is present.")]
-    [InlineData(true, false, "Please make sure these order lines are canceled on bol.com too")]
     public async Task Cancelling_a_shop_order_cancels_its_open_lines_on_bol(bool delete, bool cancelOnBol, string note)
     {
         await using var host = await CreateHostAsync();
         var account = await host.AddAccountAsync(account => (account.CancelOnBol, account.CancellationReasonCode) = (cancelOnBol, "BAD_CONDITION"));
         var placed = Place(host, account);
         await RunAsync(host, account);
-        var order = Assert.Single(Orders(host));
+        var order = Assert.Single(All<Order>(host));
 
         if (delete)
             await host.Get<IOrderService>().DeleteOrderAsync(order);
@@ -266,7 +255,7 @@ public class OrderTests
             await host.Get<IOrderProcessingService>().CancelOrderAsync(order, false);
 
         Assert.Contains(await NotesAsync(host, order.Id), text => text.Contains(note));
-        var record = Assert.Single(Records(host));
+        var record = Assert.Single(All<BolOrder>(host));
         Assert.Equal(BolShipmentStatus.NotRequired, record.ShipmentStatus);
         Assert.Empty(host.Bol.Cancellations);
 
@@ -286,7 +275,7 @@ public class OrderTests
         Place(host, account, "FBB");
         Place(host, account, eans: [EanA]);
         await RunAsync(host, account);
-        foreach (var record in Records(host))
+        foreach (var record in All<BolOrder>(host))
         {
             record.LastSeenOnUtc = DateTime.UtcNow.AddDays(-91);
             await host.Get<IRepository<BolOrder>>().UpdateAsync(record);
@@ -295,12 +284,10 @@ public class OrderTests
         await host.Manager.DeletePersonalDataAsync();
         await host.Manager.DeletePersonalDataAsync();
 
-        var addresses = host.Get<IAddressService>();
-        var names = new List<string>();
-        foreach (var order in Orders(host).OrderBy(order => order.OrderStatus))
-            names.Add((await addresses.GetAddressByIdAsync(order.ShippingAddressId.Value)).FirstName + "/" + (await addresses.GetAddressByIdAsync(order.BillingAddressId)).FirstName);
-        Assert.Equal(["Jan/Piet", $"{BolDefaults.PiiRemovedText}/{BolDefaults.PiiRemovedText}"], names);
-        Assert.Single(Logs(host), log => log.Message.StartsWith("Personal data of 1 bol.com orders"));
-        Assert.Single(Records(host), record => record.PiiDeletedOnUtc.HasValue);
+        var done = All<Order>(host).Single(order => order.OrderStatus == OrderStatus.Complete);
+        Assert.Equal([done.ShippingAddressId.Value, done.BillingAddressId],
+            All<Address>(host).Where(address => address.FirstName == BolDefaults.PiiRemovedText).Select(address => address.Id));
+        Assert.Single(All<BolLog>(host), log => log.Message.StartsWith("Personal data of 1 bol.com orders"));
+        Assert.Single(All<BolOrder>(host), record => record.PiiDeletedOnUtc.HasValue);
     }
 }

@@ -23,7 +23,7 @@ public class PriceStockTests
     /// Creates the offers through the plug-in's offer upload, then runs once without changes
     /// (sends nothing, and restarts the round robin of the account id, which is shared across hosts)
     /// </summary>
-    private static async Task<(BolAccount Account, List<Product> Products, IList<BolOffer> Offers)> PublishAsync(TestHost host, int count)
+    private static async Task<(BolAccount Account, List<Product> Products, List<BolOffer> Offers)> PublishAsync(TestHost host, int count)
     {
         var account = await host.AddAccountAsync();
         var products = new List<Product>();
@@ -43,11 +43,11 @@ public class PriceStockTests
         await manager.UploadPriceStockAsync(account, null, 100, false, new BolRunResult());
         Assert.Empty(Patches(host, requests));
 
-        return (account, products, await OffersAsync(host, account));
+        return (account, products, Offers(host, account));
     }
 
-    private static Task<IList<BolOffer>> OffersAsync(TestHost host, BolAccount account)
-        => Task.FromResult<IList<BolOffer>>(host.Get<IRepository<BolOffer>>().Table.Where(offer => offer.AccountId == account.Id).OrderBy(offer => offer.Id).ToList());
+    private static List<BolOffer> Offers(TestHost host, BolAccount account)
+        => host.Get<IRepository<BolOffer>>().Table.Where(offer => offer.AccountId == account.Id).OrderBy(offer => offer.Id).ToList();
 
     private static List<(string OfferId, JObject Body)> Patches(TestHost host, int fromRequest)
         => host.Bol.Requests.Skip(fromRequest).Where(request => request.Method == "PATCH")
@@ -88,7 +88,7 @@ public class PriceStockTests
         Assert.Equal(25m, host.Bol.Offers.Single(offer => offer.OfferId == offerId).Price);
         Assert.Equal((1, 1, 0), (result.Processed, result.Succeeded, result.Failed));
 
-        var saved = (await OffersAsync(host, account))[0];
+        var saved = Offers(host, account)[0];
         Assert.Equal((25m, 10), (saved.LastPrice, saved.LastStock));
     }
 
@@ -141,7 +141,7 @@ public class PriceStockTests
         var result = await RunAsync(host, account);
 
         Assert.Equal(1, result.Failed);
-        Assert.Equal(BolOfferStatus.Removed, (await OffersAsync(host, account))[0].Status);
+        Assert.Equal(BolOfferStatus.Removed, Offers(host, account)[0].Status);
     }
 
     [Fact]
@@ -155,7 +155,7 @@ public class PriceStockTests
         var result = await RunAsync(host, account);
 
         Assert.Equal(1, result.Failed);
-        var offer = (await OffersAsync(host, account))[0];
+        var offer = Offers(host, account)[0];
         Assert.Equal(BolOfferStatus.Submitted, offer.Status);
         Assert.Null(offer.LastPrice);
         Assert.Null(offer.LastStock);

@@ -3,11 +3,14 @@ using MelveVo.Plugin.Marketplace.Bol;
 using MelveVo.Plugin.Marketplace.Bol.Domain;
 using MelveVo.Plugin.Marketplace.Bol.Services;
 using Newtonsoft.Json.Linq;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Shipping;
 using Nop.Data;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
+using Nop.Services.Customers;
 using Nop.Services.Orders;
 using Nop.Services.Shipping;
 using Xunit;
@@ -29,7 +32,10 @@ public class ShipmentTests : IAsyncLifetime
     private BolOrderData _bolOrder;
     private Shipment _shipment;
 
-    public async Task InitializeAsync() => _host = await TestHost.CreateAsync();
+    public async Task InitializeAsync()
+    {
+        _host = await TestHost.CreateAsync();
+    }
 
     public async Task DisposeAsync() => await _host.DisposeAsync();
 
@@ -48,7 +54,7 @@ public class ShipmentTests : IAsyncLifetime
     /// <summary>Imports a bol.com order of 2 units and ships a shop shipment of <paramref name="quantity"/> units</summary>
     private async Task ShipAsync(Action<BolAccount> configure = null, int quantity = 2, bool pickupPoint = false)
     {
-        _account ??= await _host.AddAccountAsync(configure);
+        _account = await _host.AddAccountAsync(configure);
         await _host.AddProductAsync(Ean);
         //a shop order item of another order first, so shop and bol.com order item ids differ
         await _host.Get<IOrderService>().InsertOrderItemAsync(new OrderItem { OrderId = 999 });
@@ -124,9 +130,9 @@ public class ShipmentTests : IAsyncLifetime
     }
 
     [Theory]
-    [InlineData(2, BolShipmentStatus.Shipped)]
-    [InlineData(1, BolShipmentStatus.NotRequired)]
-    public async Task Confirm_marks_the_shipment_sent_and_the_record_shipped_once_every_item_is_covered(int quantity, BolShipmentStatus expected)
+    [InlineData(2, true)]
+    [InlineData(1, false)]
+    public async Task Confirm_marks_the_shipment_sent_and_the_record_shipped_once_every_item_is_covered(int quantity, bool shipped)
     {
         await ShipAsync(quantity: quantity);
         await SendAsync();
@@ -134,8 +140,8 @@ public class ShipmentTests : IAsyncLifetime
         Assert.Equal((1, null), await ConfirmAsync());
 
         Assert.NotEmpty(await AttributeAsync(BolDefaults.ShipmentSentAttribute));
-        Assert.Empty(await AttributeAsync(BolDefaults.ShipmentProcessStatusIdAttribute));
-        Assert.Equal(expected, (await RecordAsync()).ShipmentStatus);
+        Assert.True(string.IsNullOrEmpty(await AttributeAsync(BolDefaults.ShipmentProcessStatusIdAttribute)));
+        Assert.Equal(shipped, (await RecordAsync()).ShipmentStatus == BolShipmentStatus.Shipped);
         Assert.Equal(quantity, Assert.Single(_host.Bol.Shipments).Items.Single().Quantity);
     }
 

@@ -56,12 +56,13 @@ public sealed class TestHost : IAsyncDisposable
         var host = new TestHost();
         await host.Get<IStoreService>().InsertStoreAsync(new Store { Name = "Shop" });
         var eur = new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 1 };
-        await host.Get<ICurrencyService>().InsertCurrencyAsync(eur);
+        await host.Get<IRepository<Currency>>().InsertAsync(eur);
         await host.Get<ISettingService>().SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = eur.Id });
         await host.Get<ILanguageService>().InsertLanguageAsync(new Language { Name = "Nederlands", LanguageCulture = "nl-NL", Published = true });
         await host.Get<ICountryService>().InsertCountryAsync(new Country { Name = "Nederland", TwoLetterIsoCode = "NL" });
 
         var customerService = host.Get<ICustomerService>();
+        await customerService.InsertCustomerRoleAsync(new CustomerRole { Name = "Registered", SystemName = NopCustomerDefaults.RegisteredRoleName, Active = true });
         var role = new CustomerRole { Name = "Administrators", SystemName = NopCustomerDefaults.AdministratorsRoleName, Active = true };
         await customerService.InsertCustomerRoleAsync(role);
         await host.Get<IPermissionService>().GrantPermissionAsync(StandardPermission.Catalog.PRODUCTS_VIEW, role);
