@@ -95,9 +95,6 @@ public interface IProductAttributeService
     Task<ProductAttributeCombination> GetProductAttributeCombinationBySkuAsync(string sku);
     Task InsertProductAttributeCombinationAsync(ProductAttributeCombination combination);
     Task UpdateProductAttributeCombinationAsync(ProductAttributeCombination combination);
-    Task InsertProductAttributeAsync(ProductAttribute productAttribute);
-    Task InsertProductAttributeMappingAsync(ProductAttributeMapping mapping);
-    Task InsertProductAttributeValueAsync(ProductAttributeValue value);
 }
 
 /// <summary>Attributes, attribute values and attribute combinations.</summary>
@@ -105,18 +102,11 @@ public class ProductAttributeService : IProductAttributeService
 {
     protected readonly IRepository<Product> _productRepository;
     protected readonly IRepository<ProductAttributeCombination> _combinationRepository;
-    protected readonly IRepository<ProductAttribute> _attributeRepository;
-    protected readonly IRepository<ProductAttributeMapping> _mappingRepository;
-    protected readonly IRepository<ProductAttributeValue> _valueRepository;
 
-    public ProductAttributeService(IRepository<Product> productRepository, IRepository<ProductAttributeCombination> combinationRepository,
-        IRepository<ProductAttribute> attributeRepository, IRepository<ProductAttributeMapping> mappingRepository, IRepository<ProductAttributeValue> valueRepository)
+    public ProductAttributeService(IRepository<Product> productRepository, IRepository<ProductAttributeCombination> combinationRepository)
     {
         _productRepository = productRepository;
         _combinationRepository = combinationRepository;
-        _attributeRepository = attributeRepository;
-        _mappingRepository = mappingRepository;
-        _valueRepository = valueRepository;
     }
 
     public virtual async Task<IList<ProductAttributeCombination>> GetAllProductAttributeCombinationsAsync(int productId)
@@ -140,19 +130,12 @@ public class ProductAttributeService : IProductAttributeService
     public virtual Task InsertProductAttributeCombinationAsync(ProductAttributeCombination combination) => _combinationRepository.InsertAsync(combination);
 
     public virtual Task UpdateProductAttributeCombinationAsync(ProductAttributeCombination combination) => _combinationRepository.UpdateAsync(combination);
-
-    public virtual Task InsertProductAttributeAsync(ProductAttribute productAttribute) => _attributeRepository.InsertAsync(productAttribute);
-
-    public virtual Task InsertProductAttributeMappingAsync(ProductAttributeMapping mapping) => _mappingRepository.InsertAsync(mapping);
-
-    public virtual Task InsertProductAttributeValueAsync(ProductAttributeValue value) => _valueRepository.InsertAsync(value);
 }
 
 /// <summary>Reads and writes the attributes Xml (<c>&lt;Attributes&gt;&lt;ProductAttribute ID=".."&gt;&lt;ProductAttributeValue&gt;&lt;Value&gt;valueId&lt;/Value&gt;…</c>).</summary>
 public interface IProductAttributeParser
 {
     Task<IList<ProductAttributeValue>> ParseProductAttributeValuesAsync(string attributesXml);
-    string AddProductAttribute(string attributesXml, ProductAttributeMapping mapping, int valueId);
     Task<ProductAttributeCombination> FindProductAttributeCombinationAsync(Product product, string attributesXml);
 }
 
@@ -180,15 +163,6 @@ public class ProductAttributeParser : IProductAttributeParser
         return ids.Where(values.ContainsKey).Select(id => values[id]).ToList();
     }
 
-    public virtual string AddProductAttribute(string attributesXml, ProductAttributeMapping mapping, int valueId)
-    {
-        var root = string.IsNullOrWhiteSpace(attributesXml) ? new XElement("Attributes") : XElement.Parse(attributesXml);
-        var attribute = root.Elements("ProductAttribute").FirstOrDefault(element => (string)element.Attribute("ID") == mapping.Id.ToString(CultureInfo.InvariantCulture));
-        if (attribute == null)
-            root.Add(attribute = new XElement("ProductAttribute", new XAttribute("ID", mapping.Id)));
-        attribute.Add(new XElement("ProductAttributeValue", new XElement("Value", valueId)));
-        return root.ToString(SaveOptions.DisableFormatting);
-    }
 
     /// <summary>The product's combination with the same set of attribute values.</summary>
     public virtual async Task<ProductAttributeCombination> FindProductAttributeCombinationAsync(Product product, string attributesXml)

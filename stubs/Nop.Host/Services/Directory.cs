@@ -145,7 +145,6 @@ namespace Nop.Services.Logging
         Task InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "");
         Task InformationAsync(string message, Exception exception = null);
         Task ErrorAsync(string message, Exception exception = null);
-        Task<IList<Log>> GetAllLogsAsync();
     }
 
     /// <summary>The host log, kept in memory (newest last).</summary>
@@ -163,7 +162,5 @@ namespace Nop.Services.Logging
 
         public virtual Task ErrorAsync(string message, Exception exception = null)
             => InsertLogAsync(LogLevel.Error, message, exception?.ToString() ?? string.Empty);
-
-        public virtual async Task<IList<Log>> GetAllLogsAsync() => await _logRepository.Table.OrderBy(log => log.Id).ToListAsync();
     }
 }

@@ -15,7 +15,6 @@ public interface IEncryptionService
     string CreateSaltKey(int size);
     string CreatePasswordHash(string password, string saltKey, string passwordFormat);
     string EncryptText(string plainText);
-    string DecryptText(string cipherText);
 }
 
 /// <summary>AES-256 encryption (key per process, random IV per text) and SHA password hashes.</summary>
@@ -49,15 +48,6 @@ public class EncryptionService : IEncryptionService
         return Convert.ToBase64String([.. aes.IV, .. aes.EncryptCbc(Encoding.UTF8.GetBytes(plainText), aes.IV)]);
     }
 
-    public virtual string DecryptText(string cipherText)
-    {
-        if (string.IsNullOrEmpty(cipherText))
-            return cipherText;
-        var data = Convert.FromBase64String(cipherText);
-        using var aes = Aes.Create();
-        aes.Key = _key;
-        return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16)));
-    }
 }
 
 /// <summary>Permission system names.</summary>

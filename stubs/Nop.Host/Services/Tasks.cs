@@ -71,8 +71,6 @@ namespace Nop.Services.ScheduleTasks
             catch (Exception exception)
             {
                 task.LastEndUtc = DateTime.UtcNow;
-                if (task.StopOnError)
-                    task.Enabled = false;
                 await scope.ServiceProvider.GetRequiredService<ILogger>().ErrorAsync($"Error while running the '{task.Name}' schedule task. {exception.Message}", exception);
             }
             await taskService.UpdateTaskAsync(task);
@@ -87,7 +85,6 @@ namespace Nop.Services.Plugins
     {
         Task InstallAsync();
         Task UninstallAsync();
-        string GetConfigurationPageUrl();
     }
 
     /// <summary>Base of plug-ins: installing and uninstalling do nothing more by default; no configuration page.</summary>
@@ -96,8 +93,6 @@ namespace Nop.Services.Plugins
         public virtual Task InstallAsync() => Task.CompletedTask;
 
         public virtual Task UninstallAsync() => Task.CompletedTask;
-
-        public virtual string GetConfigurationPageUrl() => null;
     }
 }
 

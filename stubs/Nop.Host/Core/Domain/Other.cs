@@ -82,7 +82,6 @@ namespace Nop.Core.Domain.ScheduleTasks
         public int Seconds { get; set; }
         public string Type { get; set; }
         public bool Enabled { get; set; }
-        public bool StopOnError { get; set; }
         public DateTime? LastEnabledUtc { get; set; }
         public DateTime? LastStartUtc { get; set; }
         public DateTime? LastEndUtc { get; set; }
