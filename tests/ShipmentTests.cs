@@ -209,7 +209,7 @@ public class ShipmentTests : IAsyncLifetime
     [InlineData(true, "DPD-NL", "DHLFORYOU")]
     [InlineData(false, "DPD-NL", "DPD-NL")]
     [InlineData(false, null, "PostNL")]
-    public async Task The_transporter_comes_from_the_mapping_lines_else_the_account_default(bool pickupPoint, string defaultCode, string expected)
+    public async Task The_transporter_comes_from_the_mapping_lines_else_the_account_default(bool pickupPoint, string? defaultCode, string expected)
     {
         await ShipAsync(account =>
         {
