@@ -8,14 +8,33 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services;
 /// <summary>
 /// Represents the plugin event consumer
 /// </summary>
-public class EventConsumer(BolManager bolManager) :
+public class EventConsumer :
     IConsumer<ShipmentSentEvent>,
     IConsumer<OrderCancelledEvent>,
     IConsumer<EntityDeletedEvent<Order>>
 {
-    public Task HandleEventAsync(ShipmentSentEvent eventMessage) => bolManager.QueueShipmentAsync(eventMessage.Shipment);
+    #region Fields
 
-    public Task HandleEventAsync(OrderCancelledEvent eventMessage) => bolManager.CancelOrderOnBolAsync(eventMessage.Order);
+    protected readonly BolManager _bolManager;
 
-    public Task HandleEventAsync(EntityDeletedEvent<Order> eventMessage) => bolManager.CancelOrderOnBolAsync(eventMessage.Entity);
+    #endregion
+
+    #region Ctor
+
+    public EventConsumer(BolManager bolManager)
+    {
+        _bolManager = bolManager;
+    }
+
+    #endregion
+
+    #region Methods
+
+    public Task HandleEventAsync(ShipmentSentEvent eventMessage) => _bolManager.QueueShipmentAsync(eventMessage.Shipment);
+
+    public Task HandleEventAsync(OrderCancelledEvent eventMessage) => _bolManager.CancelOrderOnBolAsync(eventMessage.Order);
+
+    public Task HandleEventAsync(EntityDeletedEvent<Order> eventMessage) => _bolManager.CancelOrderOnBolAsync(eventMessage.Entity);
+
+    #endregion
 }
