@@ -213,7 +213,9 @@ public class OfferTests : IAsyncLifetime
         Assert.Equal([Licence], (await _host.Manager.RefreshOffersNowAsync(ids)).Errors);
 
         var result = new BolRunResult();
+        var sent = _host.Bol.Requests.Count;
         await _host.Manager.RefreshOfferStatusesAsync(await Offers.GetOffersByIdsAsync(ids), account, result);
+        Assert.DoesNotContain(_host.Bol.Requests.Skip(sent), request => request.Url.Contains("/offers/") && !request.Url.EndsWith("not-for-sale-reasons"));
 
         Assert.Equal((3, 3), (result.Processed, result.Succeeded));
         var rows = await Offers.GetOffersByIdsAsync(ids);

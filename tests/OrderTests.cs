@@ -85,6 +85,7 @@ public class OrderTests
         host.Get<CurrencySettings>().PrimaryStoreCurrencyId = usd.Id;
         var account = await host.AddAccountAsync();
         var placed = Place(host, account);
+        placed.Items[0].QuantityCancelled = 1;
 
         Assert.Equal("No valid licence is present.", Assert.Single((await host.Manager.ImportOrdersAsync()).Errors));
         var result = await RunAsync(host, account);
@@ -93,15 +94,15 @@ public class OrderTests
         var order = Assert.Single(All<Order>(host));
         Assert.Equal((OrderStatus.Processing, PaymentStatus.Paid, ShippingStatus.NotYetShipped), (order.OrderStatus, order.PaymentStatus, order.ShippingStatus));
         Assert.Equal((0.8m, "EUR"), (order.CurrencyRate, order.CustomerCurrencyCode));
-        Assert.Equal((43.875m, 1), (order.OrderTotal, order.CustomerLanguageId));
+        Assert.Equal((28.75m, 1), (order.OrderTotal, order.CustomerLanguageId));
         Assert.Equal("buyer@example.com", (await host.Get<IRepository<Customer>>().GetByIdAsync(order.CustomerId)).Email);
         var shipping = await host.Get<IAddressService>().GetAddressByIdAsync(order.ShippingAddressId.Value);
         var billing = await host.Get<IAddressService>().GetAddressByIdAsync(order.BillingAddressId);
         Assert.Equal(("Jan", "Dorpsstraat 1", 1, "Piet", 1), (shipping.FirstName, shipping.Address1, shipping.CountryId, billing.FirstName, billing.CountryId));
 
         var items = await host.Get<IOrderService>().GetOrderItemsAsync(order.Id);
-        Assert.Equal([(2, 30.25m, 25m), (1, 13.625m, 12.5m)], items.Select(item => (item.Quantity, item.PriceInclTax, item.PriceExclTax)));
-        Assert.Equal([8, 9], All<Product>(host).Select(product => product.StockQuantity));
+        Assert.Equal([(1, 15.125m, 12.5m), (1, 13.625m, 12.5m)], items.Select(item => (item.Quantity, item.PriceInclTax, item.PriceExclTax)));
+        Assert.Equal([9, 9], All<Product>(host).Select(product => product.StockQuantity));
 
         var notes = await NotesAsync(host, order.Id);
         Assert.Contains($"Bol: Bol.com order {placed.OrderId}, FBR, NL", notes);

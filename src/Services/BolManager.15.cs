@@ -19,7 +19,7 @@ public partial class BolManager
             var statuses = (response.Data?.Offers?.Where(item => !string.IsNullOrEmpty(item.OfferId)).ToList() ?? []);
             var hasAnyStatus = response.IsSuccess && statuses.Any(item => offerIds.Contains(item.OfferId, StringComparer.OrdinalIgnoreCase));
 
-            if (response.StatusCode == 404 || hasAnyStatus)
+            if (response.StatusCode == 404 || response.IsSuccess && !hasAnyStatus)
             {
                 foreach (var offer in chunk)
                 {

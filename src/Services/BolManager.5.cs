@@ -145,7 +145,7 @@ public partial class BolManager
 
         var extraAddressLine = details?.ExtraAddressInformation?.Trim() ?? string.Empty;
         if (!string.IsNullOrWhiteSpace(pickupPointName))
-            extraAddressLine = ("Pickup point: " + pickupPointName.Trim() + " | " + extraAddressLine).Trim();
+            extraAddressLine = "Pickup point: " + pickupPointName.Trim() + (string.IsNullOrEmpty(extraAddressLine) ? string.Empty : " | " + extraAddressLine);
         if (!_addressSettings.StreetAddress2Enabled && !string.IsNullOrEmpty(extraAddressLine))
         {
             addressLine = (addressLine + " " + extraAddressLine).Trim();

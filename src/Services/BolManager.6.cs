@@ -78,8 +78,8 @@ public partial class BolManager
         foreach (var (bolItem, product, combination) in products)
         {
             var quantity = bolItem.Quantity - bolItem.QuantityCancelled;
-            var priceInclTax = bolItem.TotalPrice;
-            var discountInclTax = Math.Max(decimal.Zero, bolItem.UnitPrice * bolItem.Quantity - bolItem.TotalPrice);
+            var priceInclTax = Math.Round(bolItem.TotalPrice * quantity / bolItem.Quantity, 2, MidpointRounding.AwayFromZero);
+            var discountInclTax = Math.Max(decimal.Zero, bolItem.UnitPrice * quantity - priceInclTax);
             var (priceExclTax, taxRate) = await GetAmountExclTaxAsync(product, priceInclTax, customer);
             var (unitExclTax, _) = await GetAmountExclTaxAsync(product, bolItem.UnitPrice, customer);
             var (discountExclTax, _) = await GetAmountExclTaxAsync(product, discountInclTax, customer);
