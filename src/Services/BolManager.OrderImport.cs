@@ -202,14 +202,14 @@ public partial class BolManager
                 return true;
             }
 
-            var order = await CreateOrderAsync(account, fetched.Data, record);
+            var savedRecord = await CreateOrderAsync(account, fetched.Data, record);
 
-            if (order.ImportStatus is BolOrderImportStatus.Skipped or BolOrderImportStatus.Failed)
+            if (savedRecord.ImportStatus is BolOrderImportStatus.Skipped or BolOrderImportStatus.Failed)
             {
-                var failed = order.ImportStatus == BolOrderImportStatus.Failed;
+                var failed = savedRecord.ImportStatus == BolOrderImportStatus.Failed;
                 await _logService.LogAsync(account, BolLogType.OrderImport, failed ? BolLogLevel.Error : BolLogLevel.Warning,
-                    $"Order {order.BolOrderId} kon niet worden geïmporteerd: {order.LastError}",
-                    null, 0, 0, order.BolOrderId);
+                    $"Order {savedRecord.BolOrderId} kon niet worden geïmporteerd: {savedRecord.LastError}",
+                    null, 0, 0, savedRecord.BolOrderId);
 
                 if (failed)
                     result.Failed++;

@@ -25,46 +25,46 @@ public partial class BolManager
 		BolAccount account)
 	{
 		// 1) Offer by EAN
-		string referencedOfferPromise1 = BolOfferBuilder.NormalizeEan(orderItem.Product?.Ean) ?? orderItem.Product?.Ean?.Trim() ?? string.Empty;
-		string referencedOfferPromise2 = orderItem.Offer?.Reference?.Trim() ?? string.Empty;
-		BolOffer boundOffer = await this._offerService.GetOfferByEanAsync(account.Id, referencedOfferPromise1);
+		string ean = BolOfferBuilder.NormalizeEan(orderItem.Product?.Ean) ?? orderItem.Product?.Ean?.Trim() ?? string.Empty;
+		string offerReference = orderItem.Offer?.Reference?.Trim() ?? string.Empty;
+		BolOffer boundOffer = await _offerService.GetOfferByEanAsync(account.Id, ean);
 		if (boundOffer != null)
 		{
-			Product boundProduct = await this._productService.GetProductByIdAsync(boundOffer.ProductId);
-			if (BolManager.IsValidOrderProduct(boundProduct))
+			Product boundProduct = await _productService.GetProductByIdAsync(boundOffer.ProductId);
+			if (IsValidOrderProduct(boundProduct))
 			{
 				ProductAttributeCombination? combination = boundOffer.CombinationId > 0
-					? await this._productAttributeService.GetProductAttributeCombinationByIdAsync(boundOffer.CombinationId)
+					? await _productAttributeService.GetProductAttributeCombinationByIdAsync(boundOffer.CombinationId)
 					: null;
 				return (boundProduct, combination);
 			}
 		}
 
-		if (!string.IsNullOrEmpty(referencedOfferPromise1))
+		if (!string.IsNullOrEmpty(ean))
 		{
-			string[] tmp = BolOfferBuilder.GetGtinCandidates(referencedOfferPromise1).ToArray();
+			string[] gtinCandidates = BolOfferBuilder.GetGtinCandidates(ean).ToArray();
 
 			// 2) Product by GTIN
-			Product? product = (await this._productRepository.Table.Where(p => !p.Deleted && tmp.Contains(p.Gtin)).OrderBy(p => p.Id).ToListAsync()).FirstOrDefault(new Func<Product, bool>(BolManager.IsValidOrderProduct));
+			Product? product = (await _productRepository.Table.Where(p => !p.Deleted && gtinCandidates.Contains(p.Gtin)).OrderBy(p => p.Id).ToListAsync()).FirstOrDefault(IsValidOrderProduct);
 			if (product != null)
 			{
 				return (product, null);
 			}
 
 			// 3) Variant (combination) by GTIN – return parent product + combination
-			List<ProductAttributeCombination> combinations = await this._productAttributeCombinationRepository.Table.Where(pac => tmp.Contains(pac.Gtin)).OrderBy(pac => pac.Id).ToListAsync();
-			foreach (ProductAttributeCombination combination2 in combinations)
+			List<ProductAttributeCombination> combinations = await _productAttributeCombinationRepository.Table.Where(pac => gtinCandidates.Contains(pac.Gtin)).OrderBy(pac => pac.Id).ToListAsync();
+			foreach (ProductAttributeCombination combination in combinations)
 			{
-				Product combinationProduct = await this._productService.GetProductByIdAsync(combination2.ProductId);
-				if (BolManager.IsValidOrderProduct(combinationProduct))
+				Product combinationProduct = await _productService.GetProductByIdAsync(combination.ProductId);
+				if (IsValidOrderProduct(combinationProduct))
 				{
-					return (combinationProduct, combination2);
+					return (combinationProduct, combination);
 				}
 			}
 		}
 
 		// --- key resolution via offer reference / ProductKey ---
-		string key = referencedOfferPromise2;
+		string key = offerReference;
 
 		string? prefix = account.ReferencePrefix?.Trim();
 		if (!string.IsNullOrEmpty(prefix) && key.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase))
@@ -82,41 +82,41 @@ public partial class BolManager
 			case ProductKey.Id:
 				if (int.TryParse(key, NumberStyles.Integer, CultureInfo.InvariantCulture, out int productId))
 				{
-					product = await this._productService.GetProductByIdAsync(productId);
+					product = await _productService.GetProductByIdAsync(productId);
 				}
 				break;
 			case ProductKey.Gtin:
-				product = await this._productRepository.Table.Where(p => !p.Deleted && p.Gtin == key).OrderBy(p => p.Id).FirstOrDefaultAsync();
-				if (!BolManager.IsValidOrderProduct(product))
+				product = await _productRepository.Table.Where(p => !p.Deleted && p.Gtin == key).OrderBy(p => p.Id).FirstOrDefaultAsync();
+				if (!IsValidOrderProduct(product))
 				{
-					combination = await this._productAttributeCombinationRepository.Table.Where(pac => pac.Gtin == key).OrderBy(pac => pac.Id).FirstOrDefaultAsync();
+					combination = await _productAttributeCombinationRepository.Table.Where(pac => pac.Gtin == key).OrderBy(pac => pac.Id).FirstOrDefaultAsync();
 				}
 				break;
 			case ProductKey.ManufacturerPartNumber:
-				product = await this._productRepository.Table.Where(p => !p.Deleted && p.ManufacturerPartNumber == key).OrderBy(p => p.Id).FirstOrDefaultAsync();
-				if (!BolManager.IsValidOrderProduct(product))
+				product = await _productRepository.Table.Where(p => !p.Deleted && p.ManufacturerPartNumber == key).OrderBy(p => p.Id).FirstOrDefaultAsync();
+				if (!IsValidOrderProduct(product))
 				{
-					combination = await this._productAttributeCombinationRepository.Table.Where(pac => pac.ManufacturerPartNumber == key).OrderBy(pac => pac.Id).FirstOrDefaultAsync();
+					combination = await _productAttributeCombinationRepository.Table.Where(pac => pac.ManufacturerPartNumber == key).OrderBy(pac => pac.Id).FirstOrDefaultAsync();
 				}
 				break;
 			default:
-				product = await this._productService.GetProductBySkuAsync(key);
-				if (!BolManager.IsValidOrderProduct(product))
+				product = await _productService.GetProductBySkuAsync(key);
+				if (!IsValidOrderProduct(product))
 				{
-					combination = await this._productAttributeService.GetProductAttributeCombinationBySkuAsync(key);
+					combination = await _productAttributeService.GetProductAttributeCombinationBySkuAsync(key);
 				}
 				break;
 			}
 
-			if (BolManager.IsValidOrderProduct(product))
+			if (IsValidOrderProduct(product))
 			{
 				return (product, null);
 			}
 
 			if (combination != null)
 			{
-				product = await this._productService.GetProductByIdAsync(combination.ProductId);
-				if (BolManager.IsValidOrderProduct(product))
+				product = await _productService.GetProductByIdAsync(combination.ProductId);
+				if (IsValidOrderProduct(product))
 				{
 					return (product, combination);
 				}
@@ -124,38 +124,38 @@ public partial class BolManager
 		}
 
 		// --- unknown product handling ---
-		Product? productNullable = await this._productService.GetProductBySkuAsync(BolDefaults.UnknownProductSkuPrefix + referencedOfferPromise1);
-		if (BolManager.IsValidOrderProduct(productNullable))
+		Product? existingUnknownProduct = await _productService.GetProductBySkuAsync(BolDefaults.UnknownProductSkuPrefix + ean);
+		if (IsValidOrderProduct(existingUnknownProduct))
 		{
-		    return (productNullable, null);
+		    return (existingUnknownProduct, null);
 		}
 
 		switch (account.UnknownProductBehaviour)
 		{
 		case UnknownProductBehaviour.UseOneVirtualProduct:
 			{
-				Product virtualProduct = await this._productService.GetProductBySkuAsync(BolDefaults.VirtualProductSku);
-				if (BolManager.IsValidOrderProduct(virtualProduct))
+				Product virtualProduct = await _productService.GetProductBySkuAsync(BolDefaults.VirtualProductSku);
+				if (IsValidOrderProduct(virtualProduct))
 				{
 					return (virtualProduct, null);
 				}
 
-				virtualProduct = BolManager.CreateUnpublishedProduct(BolDefaults.VirtualProductSku, BolDefaults.VirtualProductName, 0m);
-				await this._productService.InsertProductAsync(virtualProduct);
+				virtualProduct = CreateUnpublishedProduct(BolDefaults.VirtualProductSku, BolDefaults.VirtualProductName, 0m);
+				await _productService.InsertProductAsync(virtualProduct);
 				return (virtualProduct, null);
 			}
 		case UnknownProductBehaviour.SkipOrder:
 			return (null, null);
 		default:
 			{
-				string virtualProductName = string.IsNullOrWhiteSpace(orderItem.Product?.Title)
-					? ("Unknown product " + referencedOfferPromise1).Trim()
+				string unknownProductName = string.IsNullOrWhiteSpace(orderItem.Product?.Title)
+					? ("Unknown product " + ean).Trim()
 					: orderItem.Product.Title.Trim();
 
-				Product unknownProduct = BolManager.CreateUnpublishedProduct(BolDefaults.UnknownProductSkuPrefix + referencedOfferPromise1, virtualProductName, orderItem.UnitPrice);
-				unknownProduct.Gtin = CommonHelper.EnsureMaximumLength(referencedOfferPromise1, 400);
-				await this._productService.InsertProductAsync(unknownProduct);
-				await this._logService.LogAsync(account, BolLogType.UnknownProduct, BolLogLevel.Warning, $"Unknown product: {referencedOfferPromise1} ({referencedOfferPromise2}, {virtualProductName})", null, 0, unknownProduct.Id, referencedOfferPromise1);
+				Product unknownProduct = CreateUnpublishedProduct(BolDefaults.UnknownProductSkuPrefix + ean, unknownProductName, orderItem.UnitPrice);
+				unknownProduct.Gtin = CommonHelper.EnsureMaximumLength(ean, 400);
+				await _productService.InsertProductAsync(unknownProduct);
+				await _logService.LogAsync(account, BolLogType.UnknownProduct, BolLogLevel.Warning, $"Unknown product: {ean} ({offerReference}, {unknownProductName})", null, 0, unknownProduct.Id, ean);
 				return (unknownProduct, null);
 			}
 		}

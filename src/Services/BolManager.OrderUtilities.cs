@@ -130,7 +130,7 @@ public partial class BolManager
 
         return customer;
     }
-    protected virtual async Task<Nop.Core.Domain.Common.Address> PrepareAddressAsync(AddressDetails details, string email, string pickupPointName, string phoneNumber)
+    protected virtual async Task<Address> PrepareAddressAsync(AddressDetails details, string email, string pickupPointName, string phoneNumber)
     {
         var country = string.IsNullOrWhiteSpace(details?.CountryCode)
             ? null
@@ -152,7 +152,7 @@ public partial class BolManager
             extraAddressLine = string.Empty;
         }
 
-        return new Nop.Core.Domain.Common.Address
+        return new Address
         {
             FirstName = CommonHelper.EnsureMaximumLength(details?.FirstName?.Trim(), 400),
             LastName = CommonHelper.EnsureMaximumLength(details?.Surname?.Trim(), 400),
@@ -218,7 +218,7 @@ public partial class BolManager
             UpdatedOnUtc = now
         };
     }
-    protected virtual async Task<(decimal Excl, decimal Tax)> GetAmountExclTaxAsync(Product product, decimal amountInclTax, Customer customer)
+    protected virtual async Task<(decimal Excl, decimal TaxRate)> GetAmountExclTaxAsync(Product product, decimal amountInclTax, Customer customer)
     {
         if (amountInclTax == decimal.Zero)
             return (decimal.Zero, decimal.Zero);

@@ -52,7 +52,7 @@ public partial class BolManager
         var allCancelled = items.Any()
             && items.All(item => item.QuantityCancelled >= item.Quantity);
         var openItems = items.Where(item => item.Quantity - item.QuantityCancelled > 0).ToList();
-        var fulfillable = openItems.Any()
+        var allShipped = openItems.Any()
             && openItems.All(item => item.QuantityShipped + item.QuantityCancelled >= item.Quantity)
             && openItems.Sum(item => item.QuantityShipped) > 0;
         var shippedAny = items.Any(item => item.QuantityShipped > 0);
@@ -95,7 +95,7 @@ public partial class BolManager
                 }
             }
         }
-        else if (fulfillable)
+        else if (allShipped)
         {
             if (order.OrderStatus != OrderStatus.Cancelled && order.ShippingStatus is not (ShippingStatus.Shipped or ShippingStatus.Delivered))
             {
