@@ -63,12 +63,12 @@ public partial class BolManager
                         account.Id,
                         bolOffers.Select(item => item.OfferId.Trim()).ToList())).GroupBy(row => row.OfferId, StringComparer.InvariantCultureIgnoreCase)
                         .ToDictionary(group => group.Key, group => group.First(), StringComparer.InvariantCultureIgnoreCase);
-                    var linkedExistingEans = (await _offerService.GetOffersByEansAsync(
+                    var existingOffersByEan = (await _offerService.GetOffersByEansAsync(
                         account.Id,
                         bolOffers.Select(item => BolOfferBuilder.NormalizeEan(item.Ean)).Where(ean => ean != null).Distinct().ToList()))
                         .GroupBy(row => row.Ean)
                         .ToDictionary(group => group.Key, group => group.First());
-                    var candidates = bolOffers.Select(item => BolOfferBuilder.NormalizeEan(item.Ean))
+                    var gtinCandidates = bolOffers.Select(item => BolOfferBuilder.NormalizeEan(item.Ean))
                         .Where(ean => ean != null)
                         .Distinct()
                         .SelectMany(BolOfferBuilder.GetGtinCandidates)
@@ -77,14 +77,14 @@ public partial class BolManager
                     var products = (await _productRepository.Table
                         .Where(product => !product.Deleted
                             && product.ProductTypeId == (int)ProductType.SimpleProduct
-                            && candidates.Contains(product.Gtin))
+                            && gtinCandidates.Contains(product.Gtin))
                         .OrderBy(product => product.Id)
                         .ToListAsync())
                         .GroupBy(product => BolOfferBuilder.NormalizeEan(product.Gtin))
                         .Where(group => group.Key != null)
                         .ToDictionary(group => group.Key, group => group.ToList());
                     var combinations = (await _productAttributeCombinationRepository.Table
-                        .Where(combination => candidates.Contains(combination.Gtin))
+                        .Where(combination => gtinCandidates.Contains(combination.Gtin))
                         .OrderBy(combination => combination.Id)
                         .ToListAsync())
                         .GroupBy(combination => BolOfferBuilder.NormalizeEan(combination.Gtin))
@@ -108,7 +108,7 @@ public partial class BolManager
                             continue;
                         }
 
-                        if (linkedExistingEans.TryGetValue(productEan, out var linkedOffer))
+                        if (existingOffersByEan.TryGetValue(productEan, out var linkedOffer))
                         {
                             if (string.IsNullOrEmpty(linkedOffer.OfferId))
                             {
@@ -180,7 +180,7 @@ public partial class BolManager
                                 LinkOfferRow(existingOffer, bolOffer);
                                 await _offerService.UpdateOfferAsync(existingOffer);
                                 existingOffersByOfferId[bolOfferId] = existingOffer;
-                                linkedExistingEans[productEan] = existingOffer;
+                                existingOffersByEan[productEan] = existingOffer;
                                 createdCount++;
                             }
                             else
@@ -218,7 +218,7 @@ public partial class BolManager
                         LinkOfferRow(offerRow, bolOffer);
                         await _offerService.InsertOfferAsync(offerRow);
                         existingOffersByOfferId[bolOfferId] = offerRow;
-                        linkedExistingEans[productEan] = offerRow;
+                        existingOffersByEan[productEan] = offerRow;
                         createdCount++;
                     }
 

@@ -125,13 +125,13 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
 
             await _logService.LogAsync(account, BolLogType.Offer, errors.Any() ? BolLogLevel.Warning : BolLogLevel.Information,
                 $"{queued} new product(s) queued for Bol.com automatically." + (errors.Any() ? $" {errors.Count} product(s) could not be queued." : string.Empty),
-                errors.Any() ? string.Join(System.Environment.NewLine, errors) : null);
+                errors.Any() ? string.Join(Environment.NewLine, errors) : null);
         }
 
         protected virtual async Task FailOfferAsync(BolAccount account, BolOffer offer, string error, string details = null, bool countAttempt = true)
         {
             var settings = await LoadSettingsAsync();
-            var maxAttempts = System.Math.Max(1, settings.MaxAttempts);
+            var maxAttempts = Math.Max(1, settings.MaxAttempts);
             if (countAttempt)
             {
                 offer.Attempts++;

@@ -24,8 +24,8 @@ public partial class BolManager
                 foreach (var offer in chunk)
                 {
                     result.Processed++;
-                    var offerResult = await RefreshOfferAsync(account, offer);
-                    if (string.IsNullOrEmpty(offerResult))
+                    var refreshError = await RefreshOfferAsync(account, offer);
+                    if (string.IsNullOrEmpty(refreshError))
                         result.Succeeded++;
                     else
                         result.Failed++;

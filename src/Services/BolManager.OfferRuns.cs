@@ -201,8 +201,8 @@ public partial class BolManager
         var result = new BolRunResult();
 
         // give rows that errored repeatedly another shot
-        var offersById = await _offerService.GetOffersByIdsAsync(offerIds);
-        foreach (var offer in offersById)
+        var requestedOffers = await _offerService.GetOffersByIdsAsync(offerIds);
+        foreach (var offer in requestedOffers)
         {
             offer.Status = BolOfferStatus.Pending;
             offer.Attempts = 0;
@@ -210,12 +210,12 @@ public partial class BolManager
             await _offerService.UpdateOfferAsync(offer);
         }
 
-        if (!offersById.Any())
+        if (!requestedOffers.Any())
             return result;
 
-        if (offersById.Count > BolDefaults.MaxRowsPerAdminRequest)
+        if (requestedOffers.Count > BolDefaults.MaxRowsPerAdminRequest)
         {
-            result.Skipped = offersById.Count;
+            result.Skipped = requestedOffers.Count;
             return result;
         }
 
@@ -235,7 +235,7 @@ public partial class BolManager
 
         try
         {
-            foreach (var (account, offers) in await GroupByAccountAsync(offersById))
+            foreach (var (account, offers) in await GroupByAccountAsync(requestedOffers))
             {
                 await HandleOffersAsync(offers, account, false, result);
             }
@@ -288,8 +288,8 @@ public partial class BolManager
             return result;
         }
 
-        var offersById = await _offerService.GetOffersByIdsAsync(offerIds);
-        var offers = offersById
+        var requestedOffers = await _offerService.GetOffersByIdsAsync(offerIds);
+        var offers = requestedOffers
             .Where(offer => !string.IsNullOrEmpty(offer.OfferId) && offer.Status is BolOfferStatus.Submitted or BolOfferStatus.ForSale or BolOfferStatus.NotForSale)
             .Take(BolDefaults.MaxRowsPerAdminRequest).ToList();
 

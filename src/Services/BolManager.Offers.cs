@@ -35,7 +35,7 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
             else
             {
                 var reasons = await _bolHttpClient.GetNotForSaleReasonsAsync(account, offer.OfferId);
-                details = $"{details}{System.Environment.NewLine}{System.Environment.NewLine}{reasons.FormatDetails()}";
+                details = $"{details}{Environment.NewLine}{Environment.NewLine}{reasons.FormatDetails()}";
 
                 if (reasons.IsSuccess && (reasons.StatusCode == 204 || reasons.Data?.Countries?.Any() != true))
                 {

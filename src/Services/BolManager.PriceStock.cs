@@ -26,16 +26,16 @@ public partial class BolManager
         var currencyMessage = account.UploadPrices && eur is null
             ? "EUR currency is not available for Bol.com EUR prices."
             : null;
-        var skip = offers is null ? _offerRoundRobin.GetValueOrDefault(account.Id) : 0;
-        var requestedLastProcessedOfferId = skip;
+        var afterOfferId = offers is null ? _offerRoundRobin.GetValueOrDefault(account.Id) : 0;
+        var lastProcessedOfferId = afterOfferId;
 
         while (processed < maxUpdates)
         {
-            var pendingOffers = offers ?? await _offerService.GetPriceStockOffersAsync(account.Id, skip, BolDefaults.PriceStockPageSize);
+            var pendingOffers = offers ?? await _offerService.GetPriceStockOffersAsync(account.Id, afterOfferId, BolDefaults.PriceStockPageSize);
 
             if (!pendingOffers.Any()) break;
 
-            skip = pendingOffers.Max(offer => offer.Id);
+            afterOfferId = pendingOffers.Max(offer => offer.Id);
 
             var products = await _productService.GetProductsByIdsAsync(pendingOffers.Select(offer => offer.ProductId).Distinct().ToArray());
             var productById = products.ToDictionary(product => product.Id);
@@ -59,7 +59,7 @@ public partial class BolManager
                 if (processed >= maxUpdates)
                     break;
 
-                requestedLastProcessedOfferId = offer.Id;
+                lastProcessedOfferId = offer.Id;
 
                 try
                 {
@@ -69,11 +69,11 @@ public partial class BolManager
                     decimal? price = null;
                     if (account.UploadPrices && product is not null && eur is not null)
                     {
-                        string messageText;
-                        (price, messageText) = await _offerBuilder.GetPriceAsync(account, eur, product, combination);
+                        string priceError;
+                        (price, priceError) = await _offerBuilder.GetPriceAsync(account, eur, product, combination);
 
-                        if (!string.IsNullOrEmpty(messageText))
-                            messages.Add(GetOfferText(offer) + ". " + messageText);
+                        if (!string.IsNullOrEmpty(priceError))
+                            messages.Add(GetOfferText(offer) + ". " + priceError);
                     }
 
                     int? stock = account.UploadStock
@@ -152,7 +152,7 @@ public partial class BolManager
         }
 
         if (offers is null)
-            _offerRoundRobin[account.Id] = processed >= maxUpdates ? requestedLastProcessedOfferId : 0;
+            _offerRoundRobin[account.Id] = processed >= maxUpdates ? lastProcessedOfferId : 0;
 
         if (!string.IsNullOrEmpty(currencyMessage) &&
             (!_nextOfferRunUtc.TryGetValue(account.Id, out var sentAt) || sentAt < DateTime.UtcNow.AddDays(-1)))
