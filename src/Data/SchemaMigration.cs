@@ -33,7 +33,7 @@ public class SchemaMigration : Migration
     private const string IX_Log_OrderId = "IX_ZENDATRA_BolMarketplace_Log_OrderId";
     private const string IX_Log_ProductId = "IX_ZENDATRA_BolMarketplace_Log_ProductId";
 
-    private void EnsureIndex(string tableName, string indexName, Boolean unique, params String[] columnNames)
+    private void EnsureIndex(string tableName, string indexName, bool unique, params string[] columnNames)
     {
         if (Schema.Table(tableName).Index(indexName).Exists())
             return;

@@ -204,21 +204,21 @@ public class BolHttpClient
         {
             for (var renew = false; ; renew = true)
             {
-                var token = await GetAccessTokenAsync(account, renew);
-                if (!token.IsSuccess)
+                var tokenResponse = await GetAccessTokenAsync(account, renew);
+                if (!tokenResponse.IsSuccess)
                 {
-                    result.StatusCode = token.StatusCode;
-                    result.Body = token.Body;
-                    result.Problem = token.Problem;
-                    result.RateLimit = token.RateLimit;
-                    result.Error = $"Access token request failed: {token.Error}";
+                    result.StatusCode = tokenResponse.StatusCode;
+                    result.Body = tokenResponse.Body;
+                    result.Problem = tokenResponse.Problem;
+                    result.RateLimit = tokenResponse.RateLimit;
+                    result.Error = $"Access token request failed: {tokenResponse.Error}";
                     return result;
                 }
 
                 using var response = await SendWithRetryAsync(() =>
                 {
                     var request = new HttpRequestMessage(method, result.Url);
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token.Data.Value<string>("access_token"));
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokenResponse.Data.Value<string>("access_token"));
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(mediaType));
                     request.Headers.TryAddWithoutValidation("User-Agent", BolDefaults.UserAgent);
                     if (result.RequestBody != null)

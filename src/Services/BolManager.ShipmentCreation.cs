@@ -55,11 +55,11 @@ public partial class BolManager
         foreach (var shipment in shipments)
         {
             //check the shipment process status
-            var attributes = await _genericAttributeService.GetAttributeAsync<string>(shipment, BolDefaults.ShipmentProcessStatusIdAttribute);
-            if (!string.IsNullOrEmpty(attributes))
+            var attributeValue = await _genericAttributeService.GetAttributeAsync<string>(shipment, BolDefaults.ShipmentProcessStatusIdAttribute);
+            if (!string.IsNullOrEmpty(attributeValue))
             {
                 //get the process status id
-                var (processStatusId, shipmentId) = ParseProcessStatusAttribute(attributes);
+                var (processStatusId, itemQuantities) = ParseProcessStatusAttribute(attributeValue);
 
                 //get the process status
                 var response = await _bolHttpClient.GetProcessStatusAsync(account, processStatusId);
@@ -131,28 +131,28 @@ public partial class BolManager
                     var updates = new List<(BolOrderItem Item, int Quantity)>();
 
                     //use the shipment process status attribute
-                    if (shipmentId != null)
-                        updates.AddRange(shipmentId.Select(pair => (Item: items.FirstOrDefault(item => item.Id == pair.Key), Quantity: pair.Value)).Where(pair => pair.Item != null));
+                    if (itemQuantities != null)
+                        updates.AddRange(itemQuantities.Select(pair => (Item: items.FirstOrDefault(item => item.Id == pair.Key), Quantity: pair.Value)).Where(pair => pair.Item != null));
                     else
                     {
                         //get the shipment items
                         var shipmentItems = await _shipmentService.GetShipmentItemsByShipmentIdAsync(shipment.Id);
-                        foreach (var item in shipmentItems)
+                        foreach (var shipmentItem in shipmentItems)
                         {
                             //get the bol.com order items
-                            if (lookup.TryGetValue(item.OrderItemId, out var orderItem))
-                                updates.Add((orderItem, item.Quantity));
+                            if (lookup.TryGetValue(shipmentItem.OrderItemId, out var bolItem))
+                                updates.Add((bolItem, shipmentItem.Quantity));
                         }
                     }
 
-                    foreach (var (orderItem, quantity) in updates)
+                    foreach (var (bolItem, quantity) in updates)
                     {
                         //try to subtract the quantity from the QuantitySent
-                        var delta = Math.Min(quantity, orderItem.QuantitySent);
+                        var delta = Math.Min(quantity, bolItem.QuantitySent);
                         if (delta > 0)
                         {
-                            orderItem.QuantitySent -= delta;
-                            await _bolOrderService.UpdateItemAsync(orderItem);
+                            bolItem.QuantitySent -= delta;
+                            await _bolOrderService.UpdateItemAsync(bolItem);
                         }
                     }
 

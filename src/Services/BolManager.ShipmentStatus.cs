@@ -48,7 +48,7 @@ public partial class BolManager
     /// <returns>Attribute value</returns>
     protected static string FormatProcessStatusAttribute(string processStatusId, IEnumerable<(BolOrderItem Item, int Quantity)> items)
     {
-        var itemCounts = string.Join(';', items.Select(item => string.Create(CultureInfo.InvariantCulture, $"{item.Item1.Id}={item.Quantity}")));
+        var itemCounts = string.Join(';', items.Select(item => string.Create(CultureInfo.InvariantCulture, $"{item.Item.Id}={item.Quantity}")));
 
         return $"{processStatusId}|{itemCounts}";
     }

@@ -198,8 +198,8 @@ public partial class BolManager
         return result;
     }
 
-    internal static string OfferKey(BolOffer other) =>
-        $"{other.ProductId}" + (other.CombinationId > 0 ? $"|{other.CombinationId}" : string.Empty);
+    internal static string OfferKey(BolOffer offer) =>
+        $"{offer.ProductId}" + (offer.CombinationId > 0 ? $"|{offer.CombinationId}" : string.Empty);
 
     private async Task AnonymizeAddressAsync(int? addressId)
     {

@@ -18,11 +18,11 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
     {
         protected readonly IRepository<BolOrder> _bolOrderRepository;
         protected readonly IRepository<BolOrderItem> _bolOrderItemRepository;
-        protected readonly IRepository<Nop.Core.Domain.Orders.Order> _orderRepository;
+        protected readonly IRepository<Order> _orderRepository;
 
         public BolOrderService(IRepository<BolOrder> bolOrderRepository,
             IRepository<BolOrderItem> bolOrderItemRepository,
-            IRepository<Nop.Core.Domain.Orders.Order> orderRepository)
+            IRepository<Order> orderRepository)
         {
             _bolOrderRepository = bolOrderRepository;
             _bolOrderItemRepository = bolOrderItemRepository;
@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
         /// </summary>
         public virtual async Task<IDictionary<string, BolOrder>> GetByBolOrderIdsAsync(IList<string> bolOrderIds)
         {
-            var result = new Dictionary<string, BolOrder>(System.StringComparer.InvariantCultureIgnoreCase);
+            var result = new Dictionary<string, BolOrder>(StringComparer.InvariantCultureIgnoreCase);
             if (bolOrderIds is null)
                 return result;
 
@@ -227,13 +227,13 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
         /// sighting (or creation, when never seen) is older than the cutoff.
         /// </summary>
         public virtual async Task<IList<BolOrder>> GetOrdersForPiiCleanupAsync(
-            DateTime updatedBeforeUtc, int maxCount)
+            DateTime cutoffUtc, int maxCount)
         {
             return await (from r in _bolOrderRepository.Table
                           join o in _orderRepository.Table on r.OrderId equals o.Id
                           where r.OrderId > 0
                              && r.PiiDeletedOnUtc == null
-                             && (r.LastSeenOnUtc ?? r.CreatedOnUtc) < updatedBeforeUtc
+                             && (r.LastSeenOnUtc ?? r.CreatedOnUtc) < cutoffUtc
                              && (o.OrderStatusId == (int)OrderStatus.Complete
                                  || o.OrderStatusId == (int)OrderStatus.Cancelled
                                  || o.ShippingStatusId == (int)ShippingStatus.Shipped
@@ -277,7 +277,7 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
                 .Take(maxCount)
                 .ToListAsync();
 
-            return pairs.Select(x => new ValueTuple<BolOrder, BolOrderItem>(x.BolOrder, x.Item)).ToList();
+            return pairs.Select(pair => (pair.BolOrder, pair.Item)).ToList();
         }
 
         public virtual async Task InsertItemAsync(BolOrderItem item)
