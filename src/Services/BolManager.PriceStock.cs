@@ -155,9 +155,9 @@ public partial class BolManager
             _offerRoundRobin[account.Id] = processed >= maxUpdates ? lastProcessedOfferId : 0;
 
         if (!string.IsNullOrEmpty(currencyMessage) &&
-            (!_nextOfferRunUtc.TryGetValue(account.Id, out var sentAt) || sentAt < DateTime.UtcNow.AddDays(-1)))
+            (!_currencyMessageSentUtc.TryGetValue(account.Id, out var sentAt) || sentAt < DateTime.UtcNow.AddDays(-1)))
         {
-            _nextOfferRunUtc[account.Id] = DateTime.UtcNow;
+            _currencyMessageSentUtc[account.Id] = DateTime.UtcNow;
 
             await _logService.LogAsync(account, BolLogType.PriceStock, BolLogLevel.Warning, currencyMessage);
         }

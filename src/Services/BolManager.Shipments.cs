@@ -9,7 +9,7 @@ public partial class BolManager
     private static readonly SemaphoreSlim _batchLock = new(1, 1);
     private static readonly SemaphoreSlim _productOfferLock = new(1, 1);
     private static readonly SemaphoreSlim _stockLock = new(1, 1);
-    private static readonly ConcurrentDictionary<int, DateTime> _nextOfferRunUtc = new();
+    private static readonly ConcurrentDictionary<int, DateTime> _currencyMessageSentUtc = new();
     private static readonly ConcurrentDictionary<int, int> _offerRoundRobin = new();
     private static readonly SemaphoreSlim _manualRunLock = new(1, 1);
 

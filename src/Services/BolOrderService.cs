@@ -166,8 +166,8 @@ namespace MelveVo.Plugin.Marketplace.Bol.Services
         // ---------------------------------------------------------------
 
         /// <summary>
-        /// Linked orders ready for the shipment poster: shipment status is Draft,
-        /// or Error with the next retry attempt due.
+        /// Linked orders ready for the shipment poster: shipment status is Pending,
+        /// or Failed with the next retry attempt due.
         /// </summary>
         public virtual async Task<IList<BolOrder>> GetOrdersForShipmentAsync(
             int accountId, DateTime utcNow, int maxCount)
