@@ -76,7 +76,7 @@ public class ConnectionTests
         var account = await host.AddAccountAsync();
         var client = host.Get<BolHttpClient>();
         host.Bol.RateLimit = 1;
-        host.Bol.RateLimitWindow = TimeSpan.FromSeconds(1);
+        host.Bol.RateLimitWindow = TimeSpan.FromMilliseconds(990); // the 1 s reset the client waits always outlasts it, whatever the timer's granularity
 
         Assert.True((await client.GetRetailerInformationAsync(account)).IsSuccess);
         var stopwatch = Stopwatch.StartNew();
