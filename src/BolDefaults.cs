@@ -68,7 +68,7 @@ public class BolDefaults
 
     #endregion
 
-    #region Methodology
+    #region Payment and shipping methods
 
     /// <summary>
     /// Payment method system name

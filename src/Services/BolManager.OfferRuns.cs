@@ -10,7 +10,7 @@ using Nop.Core;
 namespace MelveVo.Plugin.Marketplace.Bol.Services;
 
 /// <summary>
-/// Orchestrates offer uploads, status refreshes and order imports across all active bol.com accounts (core)
+/// Orchestrates offer uploads, status refreshes and order imports across all active bol.com accounts
 /// </summary>
 public partial class BolManager
 {

@@ -19,7 +19,7 @@ using Nop.Services.Shipping;
 namespace MelveVo.Plugin.Marketplace.Bol.Services;
 public partial class BolManager
 {
-    #region Services
+    #region Methods
 
     protected virtual async Task PollCancellationsAsync(BolAccount account)
     {
